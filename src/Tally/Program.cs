@@ -21,6 +21,8 @@ public static class Program
         // only when none match.
         if (args.Contains("--service"))
         {
+            // Writes the licence gate, so counting stops with the licence even when no window opens.
+            Licensing.Reload();
             var builder = Host.CreateApplicationBuilder(args);
             builder.Services.AddWindowsService(o => o.ServiceName = "Tally");
             builder.Services.AddHostedService<RecorderWorker>();

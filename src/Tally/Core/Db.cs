@@ -269,7 +269,7 @@ ON CONFLICT(tier, ts, app, net, scope) DO UPDATE SET down = down + excluded.down
     }
 
     /// <summary>Totals over a window; net 0, a negative scope and app 0 mean "all".</summary>
-    public (double down, double up) Totals(long from, long to, int net, int scope, int app = 0)
+    public (double Down, double Up) Totals(long from, long to, int net, int scope, int app = 0)
     {
         lock (_gate)
         {

@@ -101,7 +101,7 @@ public sealed class NetMap
 		try
 		{
 			using var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
-			socket.Connect(new IPEndPoint(IPAddress.Parse("1.1.1.1"), 53));
+			socket.Connect(new IPEndPoint(IPAddress.Parse(Environment.GetEnvironmentVariable("TALLY_ROUTE_PROBE") is { Length: > 0 } probe ? probe : "1.1.1.1"), 53));
 			return (socket.LocalEndPoint as IPEndPoint)?.Address;
 		}
 		catch { return null; }

@@ -22,7 +22,7 @@ public sealed class Buckets
     public Buckets(Tally.Core.Period p)
     {
         _period = p;
-        var from = Core.Local(p.From);
+        var from = Core.Fmt.Local(p.From);
 
         // Hourly periods are always 24 buckets, labelled 00:00 to 23:00.
         if (p.Hourly)
@@ -35,7 +35,7 @@ public sealed class Buckets
         else
         {
             // Date span, so DST does not give a fall-back day 25 hours.
-            Count = (int)Math.Round((Core.Local(p.To) - from).TotalDays);
+            Count = (int)Math.Round((Core.Fmt.Local(p.To) - from).TotalDays);
             // Every third label on longer ranges so they do not overlap.
             LabelEvery = Count <= 10 ? 1 : 3;
             var days = Enumerable.Range(0, Count).Select(i => from.AddDays(i)).ToArray();
@@ -48,7 +48,7 @@ public sealed class Buckets
     {
         int i = _period.Hourly
             ? (int)((ts - _period.From) / 3600)
-            : (Core.Local(ts).Date - Core.Local(_period.From).Date).Days;
+            : (Core.Fmt.Local(ts).Date - Core.Fmt.Local(_period.From).Date).Days;
         return i < 0 || i >= Count ? -1 : i;
     }
 
