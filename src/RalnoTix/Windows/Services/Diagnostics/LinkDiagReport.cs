@@ -135,3 +135,5 @@ public sealed class LinkDiagReport
     [JsonPropertyName("host_input_perm_ok")]
     public bool HostInputPermOk { get; set; } = true;
 }
+
+public enum DiagHealthLevel { Good, Warning, Critical }

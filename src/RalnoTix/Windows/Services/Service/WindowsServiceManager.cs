@@ -342,3 +342,5 @@ public static class WindowsServiceManager
         }
     }
 }
+
+public enum RalnoTixServiceStatus { NotInstalled, Stopped, Starting, Running, Stopping }

@@ -7,7 +7,7 @@ using System.Windows;
 using RalnoTix.Windows.Logging;
 using RalnoTix.Windows.Models;
 using RalnoTix.Windows.Services;
-using RalnoTix.Windows.Services.WatchEngine;
+using static RalnoTix.Windows.Services.WatchEngine;
 using RalnoTix.Windows.UI.Styles;
 
 using WinForms = System.Windows.Forms;

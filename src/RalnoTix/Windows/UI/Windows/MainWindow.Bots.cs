@@ -472,8 +472,8 @@ public partial class MainWindow
         {
             BotWindows.Children.Add(BotButton("＋ " + live.Window.Title, () =>
             {
-                var pin = _watchEngine.PinWindow(live.Window.WindowId, live.Live.ApplicationName,
-                    live.Live.Name, live.Window.BundleId);
+                var pin = _watchEngine.PinWindow(live.Window.WindowId, live.Window.AppName,
+                    live.Window.Title, live.Window.BundleId);
                 if (pin.ObservationOnly)
                 {
                     _draftSources.Add(pin);

@@ -155,11 +155,6 @@ public partial class MainWindow
         catch (Exception error) when (error is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) { return null; }
     }
 
-    /// <summary>
-    /// Pairs the enumerated window info with the verified key that dedupes it.
-    /// </summary>
-    record LiveWindow(CandidateWindowInfo Info, BotWindowKey Key);
-
     /// <summary>Eligible live windows of one bundle; never parses title slugs.</summary>
     static LiveWindow[] LiveWindows(string bundle)
         => WatchEngine.EnumerateCandidateWindows([])

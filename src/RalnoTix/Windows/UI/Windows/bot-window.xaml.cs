@@ -21,9 +21,6 @@ namespace RalnoTix.Windows.UI.Windows;
 
 public partial class MainWindow
 {
-    private readonly WatchEngine _watchEngine;
-    private readonly PinWindowManager _pinManager;
-
     /// <summary>
     /// Validation is skipped when deleting, so a half-filled profile can still be removed. After
     /// the engine accepts the change, every shortcut whose recipe id matches the profile is
