@@ -1,6 +1,5 @@
 /*
- * Declares two positional records nested in WatchEngine: one holds a helper's card fields, the
- * other an alert.
+ * Declares the alert record nested in WatchEngine (the card record is in WatchEngine.5).
  */
 using System.Collections.Concurrent;
 using Windows.Media.Ocr;
@@ -17,18 +16,6 @@ namespace RalnoTix.Windows.Services;
 
 public sealed partial class WatchEngine : IDisposable
 {
-    /// <summary>
-    /// As a positional record, two cards with equal fields compare equal, but Dialog is an array
-    /// and compares by reference, not by contents.
-    /// </summary>
-    internal record BotCard(string Id, string Title, string Status,
-        bool Paused, bool Finishing, bool Local, bool Screen, string Focus,
-        bool Undo, string Result, string Bundle, string Template, string Model, string Windows, string Partial,
-        ObservationEvent[] Dialog,
-        string Project,
-        bool Realtime, bool Thinking,
-        string LastQuestion, string Suggestion, string Error, string TitleChanged, string App,
-        int UnreadCount);
     /// <summary>
     /// Links one ObservationEvent to a Guid and a title.
     /// </summary>
