@@ -15,6 +15,10 @@ namespace RalnoTix.Windows.Models;
 /// </summary>
 public sealed record RemoteAppSummaryDto
 {
+    public string BundleId { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string? IconPngB64 { get; init; }
+    public bool IsInstalledOnly { get; init; }
 }
 
 /// <summary>
@@ -24,6 +28,32 @@ public sealed record RemoteAppSummaryDto
 /// </summary>
 internal sealed class LiveWorkspaceDto
 {
+    public BotLiveDto? Bot { get; init; }
+    public bool Shared { get; init; }
+    public bool Agent { get; init; }
+    public string TaskName { get; init; } = "";
+    public string Trigger { get; init; } = "";
+    public string Name { get; init; } = "";
+    public bool EndOnly { get; init; }
+    public string Prompt { get; init; } = "";
+    public string Suggestion { get; init; } = "";
+    public string Notes { get; init; } = "";
+    public Dictionary<string, string> Materials { get; init; } = [];
+    public string[] Excluded { get; init; } = [];
+}
+
+/// <summary>
+/// One line of a pin's timeline as the phone sees it: Kind is the item kind ("rule" for bot
+/// events), TimestampMs is Unix milliseconds and TimeText the local "HH:mm".
+/// </summary>
+internal sealed class WatchTimelineDto
+{
+    public string Id { get; init; } = "";
+    public string Kind { get; init; } = "";
+    public long TimestampMs { get; init; }
+    public string TimeText { get; init; } = "";
+    public string Headline { get; init; } = "";
+    public string Summary { get; init; } = "";
 }
 
 /// <summary>
@@ -45,6 +75,12 @@ public sealed record FollowStatusDto(
 /// </summary>
 public sealed class IncomingRalnoTixExt
 {
+    public string? PinId { get; init; }
+    public string? ActionKind { get; init; }
+    public string? Question { get; init; }
+    public string? Keyword { get; init; }
+    public string? NewName { get; init; }
+    public bool? Enabled { get; init; }
 }
 
 /// <summary>
@@ -54,4 +90,13 @@ public sealed class IncomingRalnoTixExt
 /// </summary>
 public sealed class WatchAlertPushExt
 {
+    public string AlertId { get; init; } = "";
+    public string PinId { get; init; } = "";
+    public string AppName { get; init; } = "";
+    public string BundleId { get; init; } = "";
+    public string Headline { get; init; } = "";
+    public string Summary { get; init; } = "";
+    public string Severity { get; init; } = "info";
+    public ulong TimestampMs { get; init; }
+    public string? ThumbnailBase64 { get; init; }
 }

@@ -8,7 +8,6 @@
  * they change anything.
  */
 using RalnoTix.Windows.Models;
-using RalnoTix.Windows.Native;
 
 namespace RalnoTix.Windows.Services;
 

@@ -3,8 +3,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using RalnoTix.Windows.Bridge;
-using RalnoTix.Windows.Listen;
-using RalnoTix.Windows.Stream;
 
 namespace RalnoTix.Windows.Services.Service;
 

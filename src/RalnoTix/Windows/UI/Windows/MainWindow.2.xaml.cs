@@ -22,7 +22,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using RalnoTix.Windows.Models;
 using RalnoTix.Windows.Services;
-using RalnoTix.Windows.Runtime;
 using RalnoTix.Windows.UI.Styles;
 
 namespace RalnoTix.Windows.UI.Windows;

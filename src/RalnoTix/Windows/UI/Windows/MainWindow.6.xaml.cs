@@ -4,7 +4,6 @@
  */
 using System;
 using System.Windows;
-using RalnoTix.Windows.Logging;
 using RalnoTix.Windows.Models;
 using RalnoTix.Windows.Services;
 using static RalnoTix.Windows.Services.WatchEngine;

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using RalnoTix.Windows.Models;
-using RalnoTix.Windows.Platform;
 using RalnoTix.Windows.Services;
 
 namespace RalnoTix.Windows.UI.Windows;
