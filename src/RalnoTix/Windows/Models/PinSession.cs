@@ -128,6 +128,7 @@ public sealed class PinSession
     internal bool EndOnly;
     internal string? ListenConflict;
     internal string? ReferenceId;
+    internal string? TargetId;
     internal DateTime FrameConfirmedAt;
     internal bool ObservationOnly { get; set; }
     public bool IsListening { get; set; }

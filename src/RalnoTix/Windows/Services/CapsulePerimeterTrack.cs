@@ -212,7 +212,7 @@ public sealed class CapsulePerimeterTrack
                     new WormVector(-Math.Sin(angle), Math.Cos(angle)),
                     new WormVector(-Math.Cos(angle), -Math.Sin(angle)),
                     t < 0.5 ? arc.FirstEdge : arc.SecondEdge,
-                    isArc: true);
+                    IsArc: true);
             default:
                 return new PerimeterSample(distance, new WormPoint(WorkArea.MidX, _minY), new WormVector(1, 0), new WormVector(0, 1), CapsulePerimeterEdge.Top);
         }
@@ -223,7 +223,7 @@ public sealed class CapsulePerimeterTrack
     /// a nearest match on a corner snaps to a quarter of the arc. Error is the distance to the
     /// chosen point. With no segments, the result is distance 0 and a huge error.
     /// </summary>
-    public (double Distance, double Error) Project(WormPoint screenPoint)
+    public (double S, double Error) Project(WormPoint screenPoint)
     {
         var best = 0.0;
         var bestError = double.MaxValue;
@@ -276,7 +276,7 @@ public sealed class CapsulePerimeterTrack
     /// The top-centre point projects onto the middle of the top straight. In the 400×200 arch
     /// example that is 148+22+172 = 342.
     /// </summary>
-    public double TopCenterDistance() => Project(new WormPoint(WorkArea.MidX, _minY)).Distance;
+    public double TopCenterDistance() => Project(new WormPoint(WorkArea.MidX, _minY)).S;
 
     private abstract record Segment(double StartS, double Length)
     {

@@ -48,7 +48,7 @@ public readonly record struct WormStepInput(
     double BaseBodyRadius = 9);
 
 /// <summary>A point on the perimeter track with its direction of travel and the normal into the work area.</summary>
-public readonly record struct PerimeterSample(double S, WormPoint Point, WormVector Tangent, WormVector InwardNormal, CapsulePerimeterEdge Edge);
+public readonly record struct PerimeterSample(double S, WormPoint Point, WormVector Tangent, WormVector InwardNormal, CapsulePerimeterEdge Edge, bool IsArc = false);
 
 /// <summary>Small seeded generator (SplitMix64) so the engine's choices repeat for a given seed.</summary>
 public sealed class SplitMix64Random(ulong? seed)
@@ -64,6 +64,8 @@ public sealed class SplitMix64Random(ulong? seed)
     }
 
     public double NextDouble() => (Next() >> 11) * (1.0 / (1UL << 53));
+
+    public double NextDouble(double min, double max) => min + NextDouble() * (max - min);
 
     /// <summary>Uniform in [min, max], both ends included.</summary>
     public int NextInt(int min, int max) => min + (int)(Next() % (ulong)(max - min + 1));

@@ -67,7 +67,7 @@ internal sealed class RemoteFrameScaler
             (int)((2L * pixel + 1) * source * 128L / target) - 128;
 
         var input = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(bgra);
-        var output = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(_output);
+        var output = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(_output.AsSpan());
         for (var y = 0; y < targetH; y++)
         {
             var fy = Position(y, height, targetH);

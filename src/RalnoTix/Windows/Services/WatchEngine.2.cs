@@ -23,7 +23,7 @@ public sealed partial class WatchEngine : IDisposable
     /// <summary>
     /// Keyed by pin id. SharedBot reads the Record part to show a finished watch to the phone.
     /// </summary>
-    private readonly Dictionary<string, (string Host, BotArtifact Record)> _sharedRecords = [];
+    private readonly Dictionary<string, (string Bot, BotArtifact Record)> _sharedRecords = [];
     private readonly string _profilePath = Path.Combine(BotArtifact.Root, "profiles.json");
     private BotProfile[] _profiles = [];
     internal string BotError { get; private set; } = "";

@@ -207,7 +207,7 @@ public sealed partial class WatchEngine : IDisposable
             // against the current revision.
             if (pin.CheckPending) return;
             pin.CheckPending = true;
-            _ = CheckWorkspaceAsync(pin, pin.Revision);
+            _ = AnalyzeAsync(pin, pin.Revision);
         }
     }
 
@@ -231,7 +231,7 @@ public sealed partial class WatchEngine : IDisposable
         internal readonly BotArtifact File;
         internal readonly PinSession[] Pins;
         internal readonly string[] Titles;
-        internal readonly (ulong, uint)[] Sources;
+        internal readonly (ulong WindowHandle, uint ProcessId)[] Sources;
         internal readonly HashSet<string> Missing = new();
         internal readonly Dictionary<string, string> TitleChanged = new();
         internal readonly Dictionary<string, BotSignals> Signals = new();

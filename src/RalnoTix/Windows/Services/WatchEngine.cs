@@ -285,7 +285,7 @@ public sealed partial class WatchEngine : IDisposable
             {
                 // Sessions tied to this profile get their rule entries made private and lose any
                 // shared-record link to it.
-                foreach (var t in pin.Timeline.Where(t => t.Role == "rule")) t.Private = true;
+                foreach (var t in pin.Timeline.Where(t => t.Kind == "rule")) t.Private = true;
                 if (_sharedRecords.GetValueOrDefault(pin.Id).Bot == profile.Id) _sharedRecords.Remove(pin.Id);
             }
             // Every live bot using this profile is paused and archived, iterating over a copy of

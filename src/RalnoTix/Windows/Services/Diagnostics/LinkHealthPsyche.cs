@@ -5,13 +5,13 @@ using System.Collections.Generic;
 /// <summary>
 /// 单条健康自查项投射模型 (让专业名词说人话，开箱即用，渲染零二次计算)
 /// </summary>
-/// <param name="Id">唯一标识键</param>
+/// <param name="CategoryKey">唯一标识键</param>
 /// <param name="CategoryTitle">二级分类标题</param>
 /// <param name="Level">探针体检呈现等级</param>
 /// <param name="Headline">人类口语化标题</param>
 /// <param name="PlainExplanation">给非专业用户看的人话解释</param>
 public sealed record DiagCheckItem(
-    string Id,
+    string CategoryKey,
     string CategoryTitle,
     DiagHealthLevel Level,
     string Headline,
@@ -28,7 +28,7 @@ public sealed record DiagCheckItem(
 /// <param name="LocalEnvBadge">本侧环境拓扑健康 Badge 字符串</param>
 /// <param name="RemoteEnvBadge">对端环境拓扑健康 Badge 字符串</param>
 /// <param name="ActiveProxyBadge">代理劫持情况 Badge 字符串</param>
-/// <param name="ShowGuidesExpandedByDefault">明细展开开关</param>
+/// <param name="ShowProxyConfigCard">明细展开开关</param>
 /// <param name="Items">健康自查明细子行列表</param>
 public sealed record EvaluatedLinkDiagnosis(
     DiagHealthLevel OverallLevel,
@@ -38,5 +38,5 @@ public sealed record EvaluatedLinkDiagnosis(
     string LocalEnvBadge,
     string RemoteEnvBadge,
     string ActiveProxyBadge,
-    bool ShowGuidesExpandedByDefault,
+    bool ShowProxyConfigCard,
     IReadOnlyList<DiagCheckItem> Items);

@@ -192,7 +192,7 @@ public partial class MainWindow
                 var response = await WindowsServiceManager.SendPipeCommandAsync(
                     """{"cmd":"status"}""",
                     timeoutMs: 2500, 
-                    cancellationToken: timeout.Token);
+                    ct: timeout.Token);
                     
                 // Returning here still runs finally, which clears the loading flag and redraws.
                 if (revision != _accessRevision) return;
@@ -324,7 +324,7 @@ public partial class MainWindow
                 using var response = JsonDocument.Parse(await WindowsServiceManager.SendPipeCommandAsync(
                     enabled ? """{"cmd":"start_host"}""" : """{"cmd":"stop_host"}""",
                     timeoutMs: 2500,
-                    cancellationToken: timeout.Token) ?? "{}");
+                    ct: timeout.Token) ?? "{}");
                 var access = ReadAccess(response.RootElement);
                 // The reply must match the request: stopping must leave no client connected, and
                 // starting must leave access unpaused. Otherwise the cached state is kept and the
