@@ -8,19 +8,24 @@ namespace RalnoTix.Windows.Models;
 internal sealed record BotProfile(string TemplateId, string Name, string Purpose, string Mode, bool Screen, bool Audio)
 {
     public string Id { get; init; } = Guid.NewGuid().ToString();
+    public string Name { get; set; } = Name;
+    public string Purpose { get; set; } = Purpose;
+    public string Mode { get; set; } = Mode;
+    public bool Screen { get; set; } = Screen;
+    public bool Audio { get; set; } = Audio;
     public string DefaultFocus { get; init; } = "";
-    public string Model { get; init; } = "";
-    public string Keyword { get; init; } = "";
-    public string Skill { get; init; } = "";
-    public string[] Apps { get; init; } = [];
-    public string[] Documents { get; init; } = [];
-    public bool Pictures { get; init; }
-    public bool Mic { get; init; }
-    public bool Notify { get; init; } = true;
-    public bool Share { get; init; }
-    public double? Threshold { get; init; }
-    public bool Below { get; init; }
-    public BotArea Area { get; init; } = new(0, 0, 1, 1);
+    public string Model { get; set; } = "";
+    public string Keyword { get; set; } = "";
+    public string Skill { get; set; } = "";
+    public string[] Apps { get; set; } = [];
+    public string[] Documents { get; set; } = [];
+    public bool Pictures { get; set; }
+    public bool Mic { get; set; }
+    public bool Notify { get; set; } = true;
+    public bool Share { get; set; }
+    public double? Threshold { get; set; }
+    public bool Below { get; set; }
+    public BotArea Area { get; set; } = new(0, 0, 1, 1);
     /// <summary>
     /// Throws unless exactly one catalog entry has this TemplateId.
     /// </summary>

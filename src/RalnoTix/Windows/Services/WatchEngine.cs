@@ -128,7 +128,7 @@ public sealed partial class WatchEngine : IDisposable
     /// a handled state, and ends with the count of unhandled (Handled == false) events. The
     /// profiles array is returned as is, and the records are copied into a new array.
     /// </summary>
-    internal (BotProfile[] Profiles, BotCard[] Cards, BotArtifact[] Records) BotSnapshot()
+    internal (BotProfile[] Profiles, BotCard[] Tasks, BotArtifact[] Records) BotSnapshot()
     {
         lock (_lock)
             return (_profiles, _bots.Select(b => {
@@ -249,7 +249,7 @@ public sealed partial class WatchEngine : IDisposable
         }
         SessionsChanged?.Invoke();
     }
-    internal (string? Id, string Action, bool Last, bool Paused, int Pins, bool Mark) BotControl(PinSession pin, string? record = null)
+    internal (string? BotId, string Action, bool Last, bool Paused, int WindowCount, bool CanMark) BotControl(PinSession pin, string? record = null)
     {
         lock (_lock)
         {

@@ -113,17 +113,17 @@ public partial class FloatingPinWindow : Window
         var state = _engine.BotControl(_session);
         // Pause, resume, finish and mark items appear only when a bot is attached; the captured id
         // drives BotAction.
+        void item(string title, Action action)
+        {
+            var menuItem = new MenuItem { Header = title };
+            menuItem.Click += (_, _) => action();
+            menu.Items.Add(menuItem);
+        }
         if (state.BotId is { } id)
         {
             // When this window is designated as the current follow target, the
             // single Follow button carries the selection/start action. More keeps
             // requirement editing and window management for an already chosen target.
-            void item(string title, Action action)
-            {
-                var menuItem = new MenuItem { Header = title };
-                menuItem.Click += (_, _) => action();
-                menu.Items.Add(menuItem);
-            }
             item("查看或修改要求", () => FollowRequested?.Invoke());
             if (state.CanMark) item("标记画面", () => _engine.MarkBotFrame(_session));
             // The label and the action are both fixed from Paused when the menu is built, so they
@@ -135,7 +135,7 @@ public partial class FloatingPinWindow : Window
         else item("选择 Bot 与关注范围…", () => FollowRequested?.Invoke());
         // Only windows with the same BundleId, ignoring case, are listed; with one or none, no
         // switch list is added and the menu opens at once.
-        var windows = WatchEngine.EnumerateCandidateWindows().Where(w => w.BundleId.Equals(_session.BundleId, StringComparison.OrdinalIgnoreCase)).ToList();
+        var windows = WatchEngine.EnumerateCandidateWindows([]).Where(w => w.BundleId.Equals(_session.BundleId, StringComparison.OrdinalIgnoreCase)).ToList();
         if (windows.Count <= 1) { menu.IsOpen = true; return; }
         menu.Items.Add(new Separator());
         // Window i's item sits at Items[offset + i], which the thumbnail loop relies on; with no

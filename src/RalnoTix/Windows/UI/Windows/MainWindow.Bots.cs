@@ -98,7 +98,7 @@ public partial class MainWindow
     /// profile follows for each compatible template, so one template can show up both as a saved
     /// helper and as a new one.
     /// </summary>
-    private IEnumerable<BotProfile> MentionOptions() => _watchEngine.BotSnapshot().profiles
+    private IEnumerable<BotProfile> MentionOptions() => _watchEngine.BotSnapshot().Profiles
         .Where(p => BotTemplate.Catalog.Any(t => t.Id == p.TemplateId && t.Compatible))
         .Concat(BotTemplate.Catalog.Where(t => t.Compatible).Select(NewProfile));
 

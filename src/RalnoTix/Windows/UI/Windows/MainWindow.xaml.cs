@@ -125,7 +125,7 @@ public partial class MainWindow : Window
     }
     catch (OperationCanceledException) { }
     catch (Exception exception) { BotError.Text = exception.Message; BotAnswer.Text = $"置顶 · {question}\n该问题无法查询：{exception.Message}"; }
-    finally { if (ReferenceEquals(_asking, cancellation)) _asking = null; RefreshBotLists(); }
+    finally { if (ReferenceEquals(_asking, cancellation)) _asking = null; RefreshBots(); }
   }
 
   void ClearDraft()
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
   void OpenStartedBot(PinSession first)
   {
     // A control without an id opens nothing.
-    var id = _watchEngine.BotControl(first).Id; if (id == null) return;
+    var id = _watchEngine.BotControl(first).BotId; if (id == null) return;
     SelectConversation(id);
     // A keep‑watching task has no assistance button on its card, so show it in place.
     if (_watchEngine.BotSnapshot().Tasks.Any(t => t.Id == id && t.Realtime)) ShowAssistance(id);
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         // reapplies the engine snapshot so the list reflects the move.
         if (e.Data.GetData(ConversationFormat) is not string id) return;
         _watchEngine.MoveBotConversation(id, project);
-        ApplyMutation(_watchEngine.BotSnapshot());
+        RefreshBots();
       };
 
       foreach (var t in tasks.Where(t => t.Project == project))
@@ -361,7 +361,7 @@ public partial class MainWindow : Window
         _settings.Current.BotSidebarGroupMode = mode; _settings.Save();
         // Force the rebuild on next refresh.
         _conversationKey = null;
-        RefreshBotLists();
+        RefreshBots();
       };
       button.Focusable = false;
       return button;
