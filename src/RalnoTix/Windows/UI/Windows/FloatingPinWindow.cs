@@ -113,17 +113,17 @@ public partial class FloatingPinWindow : Window
         var state = _engine.BotControl(_session);
         // Pause, resume, finish and mark items appear only when a bot is attached; the captured id
         // drives BotAction.
-        void item(string title, Action action)
-        {
-            var menuItem = new MenuItem { Header = title };
-            menuItem.Click += (_, _) => action();
-            menu.Items.Add(menuItem);
-        }
         if (state.BotId is { } id)
         {
             // When this window is designated as the current follow target, the
             // single Follow button carries the selection/start action. More keeps
             // requirement editing and window management for an already chosen target.
+            void item(string title, Action action)
+            {
+                var menuItem = new MenuItem { Header = title };
+                menuItem.Click += (_, _) => action();
+                menu.Items.Add(menuItem);
+            }
             item("查看或修改要求", () => FollowRequested?.Invoke());
             if (state.CanMark) item("标记画面", () => _engine.MarkBotFrame(_session));
             // The label and the action are both fixed from Paused when the menu is built, so they
@@ -132,7 +132,7 @@ public partial class FloatingPinWindow : Window
                 _engine.BotAction(id, state.Paused ? "botResume" : "botPause"));
             item($"结束关注 · {state.WindowCount} 窗", () => _engine.BotAction(id, "botFinish"));
         }
-        else item("选择 Bot 与关注范围…", () => FollowRequested?.Invoke());
+        else { var pick = new MenuItem { Header = "选择 Bot 与关注范围…" }; pick.Click += (_, _) => FollowRequested?.Invoke(); menu.Items.Add(pick); }
         // Only windows with the same BundleId, ignoring case, are listed; with one or none, no
         // switch list is added and the menu opens at once.
         var windows = WatchEngine.EnumerateCandidateWindows([]).Where(w => w.BundleId.Equals(_session.BundleId, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -29,6 +29,23 @@ public partial class MainWindow
 
     private void BotProblem(string message) => BotError.Text = message;
 
+    /// <summary>
+    /// Runs a card action, shows its failure as a problem and redraws the bot page.
+    /// </summary>
+    private void CommitBot(Action action)
+    {
+        try { action(); }
+        catch (Exception ex) { BotProblem(ex.Message); }
+        RefreshBots();
+    }
+
+    private void DeleteConversation(string id)
+    {
+        if (_watchEngine.FindBotRecord(id) is not { } record ||
+            MessageBox.Show(this, "删除这段对话、记录和附件？", "Tally", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        CommitBot(() => _watchEngine.DeleteBotRecord(record));
+    }
+
     private static BotProfile NewProfile(BotTemplate template) =>
         new(template.Id, template.Name, template.Purpose, template.Mode, template.Screen, template.Audio);
 

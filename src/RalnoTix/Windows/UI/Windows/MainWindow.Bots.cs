@@ -70,7 +70,7 @@ public partial class MainWindow
         foreach (var id in new[] { "coding", "meeting", "interview", "messages" })
         {
             var template = BotTemplate.Catalog.Single(t => t.Id == id);
-            var button = BotButton(template.Name, () => FillComposer(NewProfile(template)));
+            var button = BotButton(template.Name, () => EditBot(NewProfile(template)));
             button.ToolTip = template.Purpose;
             BotRecommended.Children.Add(button);
         }
@@ -84,7 +84,7 @@ public partial class MainWindow
             var wrap = new WrapPanel();
             foreach (var template in group)
             {
-                var button = BotButton(template.Name, () => FillComposer(NewProfile(template)));
+                var button = BotButton(template.Name, () => EditBot(NewProfile(template)));
                 button.ToolTip = template.Apps + " · " + template.Purpose;
                 wrap.Children.Add(button);
             }

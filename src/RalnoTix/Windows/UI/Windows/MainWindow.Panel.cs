@@ -57,7 +57,7 @@ public partial class MainWindow
                 // FinishBot takes no id, so a windowed task must be selected first; if selection
                 // fails, nothing is finished.
                 if (task.Windowed && !_watchEngine.SelectBot(id)) return;
-                _watchEngine.FinishBot(); UpdateBotList();
+                _watchEngine.FinishBot(); RefreshBots();
             })));
             commands.Children.Add(BotButton("删除对话…", () => DeleteConversation(id)));
             if (task.Realtime) commands.Children.Add(BotButton("实时浮窗", () => CommitBot(() =>
@@ -65,7 +65,7 @@ public partial class MainWindow
                 // The realtime panel also acts on the selected task, so it opens only after a
                 // successful selection.
                 if (!_watchEngine.SelectBot(id)) return;
-                ShowRealtimePanel();
+                ShowAssistance(id);
             })));
             var answer = BotText("");
             panel.Children.Add(answer);
@@ -87,14 +87,14 @@ public partial class MainWindow
             mention.Tag = input; mention.Click += OpenBotMentions; actions.Children.Add(mention);
             // The box is cleared only when AskBot returns true, so a rejected question stays
             // editable.
-            actions.Children.Add(BotButton("提问", () => CommitBot(() => { if (_watchEngine.AskBot(id, input.Text)) { input.Text = ""; UpdateBotList(); } })));
+            actions.Children.Add(BotButton("提问", () => CommitBot(() => { if (_watchEngine.AskBot(id, input.Text)) { input.Text = ""; RefreshBots(); } })));
             actions.Children.Add(BotText(task.Model + " · 仅引用对话记录与笔记", 11));
             actions.Children.Add(BotButton("更新要求", () => AskBotTask(id)));
             // Only screen tasks get this button, and clicks are ignored while the task is paused.
-            if (task.Screen) actions.Children.Add(BotButton("标记画面", () => CommitBot(() => { if (!task.Paused && _watchEngine.MarkBotMoment(id)) UpdateBotList(); })));
+            if (task.Screen) actions.Children.Add(BotButton("标记画面", () => CommitBot(() => { if (!task.Paused && _watchEngine.MarkBotMoment(id)) RefreshBots(); })));
             // Must stay the last child of actions, because the update section toggles Children[^1]
             // from task.Undo.
-            actions.Children.Add(BotButton("撤销修改", () => CommitBot(() => { if (_watchEngine.UndoBot(id)) UpdateBotList(); })));
+            actions.Children.Add(BotButton("撤销修改", () => CommitBot(() => { if (_watchEngine.UndoBot(id)) RefreshBots(); })));
             BotTasks.Children.Add(border);
             // The tuple's Undo slot holds the whole actions row, not just the undo button.
             _taskCards[id] = ui = (border, value, answer, pause, fresh, actions, input);
