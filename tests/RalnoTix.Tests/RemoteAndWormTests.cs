@@ -1,0 +1,38 @@
+using RalnoTix.Windows.Services;
+using Xunit;
+
+namespace RalnoTix.Tests;
+
+public class RemoteAndWormTests
+{
+    [Fact]
+    public void EncodeSizeKeepsAspectAndEvenSides()
+    {
+        Assert.Equal((1280, 720), RemoteVideoPolicy.EncodeSize(1920, 1080, 1280));
+        Assert.Equal((1920, 1080), RemoteVideoPolicy.EncodeSize(1921, 1081, 0));
+        Assert.Equal(4096, RemoteVideoPolicy.Limit(5000, 100, 1, 4096));
+        Assert.Equal(0.5f, RemoteVideoPolicy.InputFraction(null, 800, true));
+        Assert.Equal(0.25f, RemoteVideoPolicy.InputFraction(200, 800, true));
+    }
+
+    [Fact]
+    public void ScalerHalvesAFrame()
+    {
+        var frame = Enumerable.Repeat((byte)200, 4 * 4 * 4).ToArray();
+        var scaled = new RemoteFrameScaler().Scale(frame, 4, 4, 2, 2);
+        Assert.All(scaled.Take(16), b => Assert.Equal(200, b));
+    }
+
+    // The worm walks the perimeter track: a point sampled at a distance projects back to it.
+    [Fact]
+    public void TrackProjectsSampledPointsBackToTheirDistance()
+    {
+        var track = new CapsulePerimeterTrack(new WormRect(0, 0, 800, 600));
+        foreach (var distance in new[] { 10.0, track.TotalLength / 3, track.TotalLength / 2 })
+        {
+            var sample = track.Sample(distance);
+            Assert.Equal(distance, track.Project(sample.Point).S, 0);
+        }
+        Assert.Equal(track.Project(new WormPoint(400, 0)).S, track.TopCenterDistance(), 3);
+    }
+}
