@@ -303,6 +303,9 @@ public sealed partial class WatchEngine
         b.Request = null;
         b.Thinking = false;
         b.Partial = "";
+        // A finishing run keeps its capture in Draining, so it still completes once stopped.
+        b.Capture?.Stop();
+        b.Capture = null;
     }
 
     private void ResumeBot(BotRun b)
@@ -312,6 +315,55 @@ public sealed partial class WatchEngine
         b.Status = "正在关注";
         b.Error = "";
         foreach (var signal in b.Signals.Values) signal.Signature = null;
+        StartBotCapture(b);
+    }
+
+    /// <summary>
+    /// An audio bot hears its first window, and the microphone when the profile allows it, through
+    /// a local speech capture. A finished run completes once its capture has drained.
+    /// </summary>
+    private void StartBotCapture(BotRun b)
+    {
+        if (!b.Profile.Audio || b.Capture is not null) return;
+        var capture = b.Capture = new LocalSpeechCapture();
+        var model = _settings.Current.ListenModel == LocalSpeechModel.SenseVoice.Id ? LocalSpeechModel.SenseVoice : LocalSpeechModel.Qwen;
+        var terms = string.Join(",", b.Profile.Keywords.Append(_settings.Current.ListenHotwords).Where(t => t.Length > 0));
+        _ = Task.Run(async () =>
+        {
+            try { await capture.RunAsync(model, terms, b.Profile.Mic, true, false, () => { }, () => { }, (segment, text) => OnBotSpeech(b, segment, text), b.Pins[0].WindowHandle); }
+            catch (Exception ex) { lock (_lock) if (b.Capture == capture) PauseBot(b, "声音不可用 · " + ex.Message); }
+            lock (_lock)
+            {
+                if (b.Capture == capture) b.Capture = null;
+                if (b.Draining == capture) { b.Draining = null; CompleteBot(b); }
+            }
+            SessionsChanged?.Invoke();
+        });
+    }
+
+    /// <summary>
+    /// Final lines become voice events; a spoken name alerts, and in realtime mode a question
+    /// heard from the window gets a suggestion.
+    /// </summary>
+    private void OnBotSpeech(BotRun b, SpeechSegment segment, string text)
+    {
+        text = text.Trim();
+        if (!segment.IsFinal || text.Length == 0) return;
+        lock (_lock)
+        {
+            if (!_bots.Contains(b) || (b.Paused && !b.Finishing)) return;
+            var heard = segment.Speaker != "Me";
+            AddEvent(b, heard ? b.File.App + "声音" : "我", text, null, null, b.Pins[0].Id, null);
+            if (b.Profile.Template.Supports("spokenName") && b.Profile.Keywords.FirstOrDefault(k => text.Contains(k, StringComparison.OrdinalIgnoreCase)) is { } name)
+                NotifyBot(b, b.Pins[0], $"有人提到「{name}」：{text}", DateTime.Now, true);
+            if (heard && b.Profile.Mode == "realtime" && !b.Finishing && (text.EndsWith('?') || text.EndsWith('？') || text.EndsWith('吗')))
+            {
+                b.LastQuestion = text;
+                b.LastQuestionTime = DateTime.UtcNow;
+                AnalyzeBot(b, "分析刚才的提问，给一句思路和三个要点：" + text, replace: true, suggestion: true);
+            }
+        }
+        SessionsChanged?.Invoke();
     }
 
     /// <summary>
@@ -375,6 +427,19 @@ public sealed partial class WatchEngine
             });
         return true;
     }
+
+    /// <summary>
+    /// Seconds since the last keyboard or mouse input; 0 where the system cannot tell.
+    /// </summary>
+    internal static double IdleSeconds()
+    {
+        var info = new LastInputInfo { cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf<LastInputInfo>() };
+        try { return GetLastInputInfo(ref info) ? (uint)(Environment.TickCount - (int)info.dwTime) / 1000.0 : 0; }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { return 0; }
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool GetLastInputInfo(ref LastInputInfo info);
 
     private bool HasRecentHook(string pinId) =>
         _recentHookAlerts.TryGetValue(pinId, out var at) && (DateTime.UtcNow - at).TotalSeconds < 60;

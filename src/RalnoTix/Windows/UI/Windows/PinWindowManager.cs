@@ -67,9 +67,20 @@ public sealed class PinWindowManager
             if (_windows.Remove(id, out var window)) window.Close();
             LayoutClothesline();
         });
-        engine.AlertTriggered += (pin, _) => dispatcher.BeginInvoke(() =>
+        engine.AlertTriggered += (pin, alert) => dispatcher.BeginInvoke(() =>
         {
-            if (_settings.Current.CapsuleWormAlertDash) _worm.TriggerAlertDash(pin.Id, Track(), Targets());
+            // Where the alert goes depends on whether the user is at the pinned window, away or
+            // locked out; the webhook needs the bot push setting and a configured channel.
+            var settings = _settings.Current;
+            var route = AlertPresenceRouter.Route(new PresenceSnapshot(
+                WinMediaBridge.dp_win_is_secure_desktop_active() != 0, WatchEngine.IdleSeconds(),
+                WinMediaBridge.dp_win_get_foreground_hwnd() == pin.WindowHandle, false,
+                settings.AgentHooks.PresenceAwaySeconds, settings.AgentHooks.AlwaysDispatchExternalPush, settings.WatchAlertsPaused),
+                settings.AllowRemoteControl, settings.AgentHooks.BotExternalPushEnabled && settings.WebhookProvider != WebhookProviderKind.Disabled);
+            if (route.UpdateCapsuleAndDock && settings.CapsuleWormAlertDash) _worm.TriggerAlertDash(pin.Id, Track(), Targets());
+            if (route.DispatchExternalWebhook && WebhookDispatcher.BuildRequest(settings.WebhookProvider, settings.WebhookUrl, settings.WebhookTelegramChatId,
+                    alert.Headline, alert.Summary, alert.AppName, alert.Severity, engine.MakeExternalRemoteUrl(pin.Id), settings.HideNotificationDetails) is { } request)
+                _ = WebhookDispatcher.SendAsync(request).ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
         });
         ApplyClotheslineSettings();
     }
