@@ -14,8 +14,6 @@ namespace RalnoTix.Windows.UI.Windows;
 public partial class MainWindow
 {
     private string _dockBundleId = "";
-    private Window? _assistance;
-    private string? _assistanceId;
 
     private static TextBlock BotText(string text, double size = 13) =>
         new() { Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 2) };
@@ -119,23 +117,33 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A small topmost window that follows one realtime task's latest question and suggestion.
+    /// The cue window: a small topmost window that follows one realtime task's latest question and
+    /// suggestion, with a button to pause or resume it.
     /// </summary>
     private void ShowAssistance(string id)
     {
-        _assistanceId = id;
-        _assistance ??= new Window { Title = "实时辅助", Width = 360, Height = 220, Topmost = true, Content = BotText("") };
-        _assistance.Closed += (_, _) => _assistance = null;
-        _assistance.Show();
+        _cueId = id;
+        if (_cue is null)
+        {
+            _cueQuestion = BotText("", 14);
+            _cueAnswer = BotText("");
+            _cuePause = BotButton("暂停", () => { if (_cueId is { } cue) _watchEngine.PauseBot(cue); RefreshAssistanceWindow(); });
+            _cue = new Window { Title = "实时辅助", Width = 360, SizeToContent = SizeToContent.Height, Topmost = true, Owner = this };
+            _cue.Content = new StackPanel { Margin = new Thickness(12), Children = { _cueQuestion, _cueAnswer, _cuePause } };
+            _cue.Closed += (_, _) => _cue = null;
+        }
+        _cue.Show();
         RefreshAssistanceWindow();
     }
 
     private void RefreshAssistanceWindow()
     {
-        if (_assistance is null || _assistanceId is null) return;
-        var task = _watchEngine.BotSnapshot().Tasks.FirstOrDefault(t => t.Id == _assistanceId);
-        if (task is null) { _assistance.Close(); return; }
-        ((TextBlock)_assistance.Content).Text = $"{task.LastQuestion}\n\n{(task.Suggestion.Length > 0 ? task.Suggestion : task.Partial)}";
+        if (_cue is null || _cueId is null) return;
+        var task = _watchEngine.BotSnapshot().Tasks.FirstOrDefault(t => t.Id == _cueId);
+        if (task is null) { _cue.Close(); return; }
+        _cueQuestion!.Text = task.LastQuestion;
+        _cueAnswer!.Text = task.Suggestion.Length > 0 ? task.Suggestion : task.Partial;
+        _cuePause!.Content = task.Paused ? "继续" : "暂停";
     }
 
     private void OnDownloadInstallUpdateClicked(object sender, RoutedEventArgs e) =>
