@@ -3,8 +3,10 @@
  * saved PIN and the two connection modes, reads the pairing identity, keeps a short connection log,
  * pauses and resumes access, and links the phone to the watch engine. Watch alerts go out as
  * "watch_alert" extensions, and "watch_command" extensions from the phone reach
- * WatchEngine.UpdateFromMobile. Control events are JSON objects with a "type" of "connected" (with
- * "device" and "target"), "disconnected" or "ext" (with "kind" and "payload").
+ * WatchEngine.UpdateFromMobile; a "watch_state" request is answered with the pin's live workspace,
+ * timeline and followable runs, and each new client gets the app list. Control events are JSON
+ * objects with a "type" of "connected" (with "device" and "target"), "disconnected" or "ext"
+ * (with "kind" and "payload").
  */
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -256,6 +258,10 @@ public sealed class RemoteHostController : IDisposable
                 case "connected":
                     (_connected, _device, _target) = (true, Read("device"), Read("target"));
                     SetStatus($"已连接 · {_device}");
+                    _bridge.SendAppListJson(JsonSerializer.Serialize(new HostAppLibraryCatalog().BuildAppList(false), WebJson));
+                    break;
+                case "ext" when Read("kind") == "watch_state" && root.TryGetProperty("payload", out var request):
+                    SendWatchState(request.TryGetProperty("pinId", out var id) ? id.GetString() : null);
                     break;
                 case "disconnected":
                     _connected = false;
@@ -269,6 +275,23 @@ public sealed class RemoteHostController : IDisposable
             }
         }
         catch (JsonException) { }
+    }
+
+    /// <summary>
+    /// What the phone sees of one pin: its live workspace, the timeline without private entries,
+    /// and the runs it may follow while remote control is allowed.
+    /// </summary>
+    private void SendWatchState(string? pinId)
+    {
+        if (pinId is null || _paused || _watch.FindSession(pinId) is not { } pin) return;
+        var control = _settings.Current.AllowRemoteControl;
+        _bridge.SendRalnoTixExt("watch_state", JsonSerializer.Serialize(new
+        {
+            pinId,
+            live = _watch.LiveState(pin, control),
+            timeline = _watch.Timeline(pinId, remote: true),
+            follow = control ? _watch.FollowStatuses([]) : []
+        }, WebJson));
     }
 
     private void OnAlert(PinSession pin, WatchAlertPushExt alert)
