@@ -35,4 +35,26 @@ public class RemoteAndWormTests
         }
         Assert.Equal(track.Project(new WormPoint(400, 0)).S, track.TopCenterDistance(), 3);
     }
+
+    // An alert sends the resting worm dashing along the track toward the pin's window.
+    [Fact]
+    public void AlertDashMovesTheWormAlongTheTrack()
+    {
+        var track = new CapsulePerimeterTrack(new WormRect(0, 0, 800, 600));
+        var worm = new CapsuleWormEngine(seed: 7);
+        worm.SyncRestAnchorPoint(null, track);
+        var start = worm.HeadS;
+        var targets = new[] { new WormAppTarget("pin", "App", new WormRect(600, 0, 150, 100)) };
+        worm.TriggerAlertDash("pin", track, targets);
+        Assert.NotEqual(WormPhase.Resting, worm.Phase);
+        for (var i = 0; i < 30; i++) worm.Step(1 / 30.0, track, targets, new WormStepInput());
+        Assert.NotEqual(start, worm.HeadS);
+    }
+
+    [Fact]
+    public void LocalisedTemplatesFillTokensInOrder()
+    {
+        var text = L10nService.Instance.Format("%s · %d · %.2f · %s", "Ann", 7.6, 3.14159);
+        Assert.Equal("Ann · 8 · 3.14 · %s", text);
+    }
 }
