@@ -28,6 +28,26 @@ public class AgentHookTests
         Assert.Equal(42, ev.Pid);
     }
 
+    // The same path from the hook program the installer points agent CLIs at: its JSON from stdin
+    // and its parent (the agent, here this test) reach the app.
+    [Fact]
+    public async Task HookProgramSendsStdinAndItsParentToThePipe()
+    {
+        var received = new TaskCompletionSource<AgentHookRawPayload>();
+        using var server = new AgentHookPipeServer(raw => received.TrySetResult(raw));
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "hook", "tally-hook.dll"), "emit", "--agent", "cursor", "--event", "stop" })
+            start.ArgumentList.Add(arg);
+        using var hook = System.Diagnostics.Process.Start(start)!;
+        await hook.StandardInput.WriteAsync("""{"conversation_id":"c1"}""");
+        hook.StandardInput.Close();
+        Assert.Equal("{}", await hook.StandardOutput.ReadToEndAsync());
+
+        var raw = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(Environment.ProcessId, raw.Pid);
+        Assert.Equal("c1", AgentHookNormalizer.Normalize(raw)!.SessionId);
+    }
+
     [Fact]
     public void ClaudeStopThatKeepsRunningIsDroppedAndAnExplicitPhaseWins()
     {

@@ -22,7 +22,7 @@ internal sealed class AgentHookInstaller(string? home, string hookBinaryPath)
     internal static string SampleEmitCommand(string hookBinaryPath) =>
         $"\"{hookBinaryPath}\" emit --agent custom --event needs_attention --title \"需要确认\"";
 
-    private string Command(AgentKind kind) => $"\"{hookBinaryPath}\" emit --agent {kind.ToString().ToLowerInvariant()}";
+    private string Command(AgentKind kind) => $"\"{hookBinaryPath}\" emit --agent {kind.CliIdentifier()}";
 
     private string ConfigPath(AgentKind kind) =>
         Path.Combine(_home, kind.ConfigSummary().Split(" & ")[0].TrimStart('~', '/').Replace('/', Path.DirectorySeparatorChar));

@@ -542,8 +542,7 @@ public sealed partial class WatchEngine
             {
                 _recentHookAlerts[pin.Id] = DateTime.UtcNow;
                 var at = DateTimeOffset.FromUnixTimeMilliseconds((long)ev.TimestampMs).LocalDateTime;
-                if (ev.Phase is AgentHookPhase.NeedsAttention or AgentHookPhase.Failed ||
-                    (ev.Phase == AgentHookPhase.Completed && _settings.Current.AgentHooks.NotifyOnCompletion))
+                if (ev.Phase.ShouldNotify(_settings.Current.AgentHooks.NotifyOnCompletion))
                     NotifyBot(b, pin, ev.SummaryText, at, true);
                 else AddEvent(b, ev.Agent.DisplayName(), ev.SummaryText, null, at, pin.Id, null);
             }
