@@ -14,6 +14,7 @@ internal sealed class AgentHookInstaller(string? home, string hookBinaryPath)
 {
     private const string Marker = "tally-hook";
     private static readonly string[] Events = ["Stop", "Notification"];
+    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
     private readonly string _home = home ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
     internal static string DefaultHookBinaryPath() =>
@@ -56,7 +57,7 @@ internal sealed class AgentHookInstaller(string? home, string hookBinaryPath)
                 hooks[name] = list;
                 list.Add(new JsonObject { ["hooks"] = new JsonArray(new JsonObject { ["type"] = "command", ["command"] = Command(kind) + " --event " + name.ToLowerInvariant() }) });
             }
-            File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(path, root.ToJsonString(Indented));
         }
     }
 
@@ -78,7 +79,7 @@ internal sealed class AgentHookInstaller(string? home, string hookBinaryPath)
         foreach (var (_, value) in hooks.ToArray())
             if (value is JsonArray list)
                 foreach (var entry in list.Where(e => e?.ToJsonString().Contains(Marker) == true).ToArray()) list.Remove(entry);
-        File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(path, root.ToJsonString(Indented));
     }
 
     private static JsonObject ReadJson(string path) =>

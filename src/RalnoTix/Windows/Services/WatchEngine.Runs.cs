@@ -244,7 +244,7 @@ public sealed partial class WatchEngine
         {
             if (_bots.Select(b => b.File).Concat(_records).FirstOrDefault(r => r.Id.ToString() == id) is not { } record) return;
             record.Project = project;
-            BotArtifact.Write(Path.Combine(record.Folder, "record.json"), record);
+            WriteRecord(record);
         }
         SessionsChanged?.Invoke();
     }
@@ -258,7 +258,7 @@ public sealed partial class WatchEngine
             foreach (var record in _bots.Select(b => b.File).Concat(_records).Where(r => r.Project == project))
             {
                 record.Project = "";
-                BotArtifact.Write(Path.Combine(record.Folder, "record.json"), record);
+                WriteRecord(record);
             }
         SessionsChanged?.Invoke();
     }
@@ -278,7 +278,7 @@ public sealed partial class WatchEngine
         var record = new BotArtifact { Title = brief.Question[..Math.Min(40, brief.Question.Length)], App = "Tally", Project = brief.Project, Answer = answer };
         record.Events.Add(new ObservationEvent(DateTime.Now, "我", brief.Question) { Role = "user" });
         record.Events.Add(new ObservationEvent(DateTime.Now, "Tally", answer) { Role = "assistant" });
-        BotArtifact.Write(Path.Combine(record.Folder, "record.json"), record);
+        WriteRecord(record);
         lock (_lock) _records.Insert(0, record);
         SessionsChanged?.Invoke();
         return record;
@@ -396,9 +396,11 @@ public sealed partial class WatchEngine
 
     private void PersistBot(BotRun b)
     {
-        try { BotArtifact.Write(Path.Combine(b.File.Folder, "record.json"), b.File); }
+        try { WriteRecord(b.File); }
         catch (Exception ex) { BotError = ex.Message; }
     }
+
+    private static void WriteRecord(BotArtifact record) => BotArtifact.Write(Path.Combine(record.Folder, "record.json"), record);
 
     private void AddEvent(BotRun b, string source, string text, string? image, DateTime? at, string? pinId, string? role) =>
         b.File.Events.Add(new ObservationEvent(at ?? DateTime.Now, source, text, image) { PinId = pinId, Role = role });

@@ -100,19 +100,7 @@ public partial class MainWindow
                 RefreshBots();
             }));
             if (folded) continue;
-            foreach (var t in tasks.Where(t => t.App == app))
-            {
-                var open = BotButton((t.Paused ? "Ⅱ 已暂停  " : "● 关注中  ") + (t.Focus.Length == 0 ? t.Title : t.Focus), () => SelectConversation(t.Id));
-                EnableConversationDrag(open, t.Id);
-                FluidAttachedProps.SetIsActive(open, t.Id == _selectedConversation);
-                BotConversations.Children.Add(open);
-            }
-            foreach (var r in records.Where(r => r.App == app))
-            {
-                var lead = BotButton(r.Title, () => SelectConversation(r.Id.ToString()));
-                EnableConversationDrag(lead, r.Id.ToString());
-                BotConversations.Children.Add(lead);
-            }
+            AddConversationRows(BotConversations, tasks.Where(t => t.App == app), records.Where(r => r.App == app));
         }
     }
 

@@ -323,26 +323,7 @@ public partial class MainWindow : Window
         RefreshBots();
       };
 
-      foreach (var t in tasks.Where(t => t.Project == project))
-      {
-        // Without a focus, the title text before the first '·' is used: "Watch · Chrome" shows as
-        // "Watch".
-        var focusTitle = t.Focus.Length == 0 ? t.Title.Split('·')[0].Trim() : t.Focus;
-        var open = BotButton((t.Paused ? "Ⅱ 已暂停  " : "● 关注中  ") + focusTitle,
-          () => SelectConversation(t.Id));
-        open.ToolTip = t.Title + " · " + t.Windows;
-        EnableConversationDrag(open, t.Id);
-        FluidAttachedProps.SetIsActive(open, t.Id == _selectedConversation);
-        group.Children.Add(open);
-      }
-      foreach (var r in records.Where(r => r.Project == project))
-      {
-        // Record ids are turned into strings so selection and the drag payload use the same form
-        // as task ids.
-        var lead = BotButton(r.Title, () => SelectConversation(r.Id.ToString()));
-        EnableConversationDrag(lead, r.Id.ToString());
-        group.Children.Add(lead);
-      }
+      AddConversationRows(group, tasks.Where(t => t.Project == project), records.Where(r => r.Project == project));
       BotConversations.Children.Add(group);
     }
 
@@ -365,6 +346,33 @@ public partial class MainWindow : Window
       };
       button.Focusable = false;
       return button;
+    }
+  }
+
+  /// <summary>
+  /// One button per task, then one per saved record, each selectable and draggable to a group.
+  /// </summary>
+  void AddConversationRows(Panel group, IEnumerable<WatchEngine.BotCard> tasks, IEnumerable<BotArtifact> records)
+  {
+    foreach (var t in tasks)
+    {
+      // Without a focus, the title text before the first '·' is used: "Watch · Chrome" shows as
+      // "Watch".
+      var focusTitle = t.Focus.Length == 0 ? t.Title.Split('·')[0].Trim() : t.Focus;
+      var open = BotButton((t.Paused ? "Ⅱ 已暂停  " : "● 关注中  ") + focusTitle,
+        () => SelectConversation(t.Id));
+      open.ToolTip = t.Title + " · " + t.Windows;
+      EnableConversationDrag(open, t.Id);
+      FluidAttachedProps.SetIsActive(open, t.Id == _selectedConversation);
+      group.Children.Add(open);
+    }
+    foreach (var r in records)
+    {
+      // Record ids are turned into strings so selection and the drag payload use the same form
+      // as task ids.
+      var lead = BotButton(r.Title, () => SelectConversation(r.Id.ToString()));
+      EnableConversationDrag(lead, r.Id.ToString());
+      group.Children.Add(lead);
     }
   }
 }
