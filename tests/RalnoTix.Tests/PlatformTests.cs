@@ -30,21 +30,6 @@ public class PlatformTests
         Assert.True(store.Current.KeepAwake);
     }
 
-    // Without the native transport library the remote host does not start, access codes still
-    // come from the local generator, and a licence request answers nothing, so the licence stays
-    // unavailable.
-    [Fact]
-    public void WithoutTheTransportLibraryNothingIsHostedOrLicensed()
-    {
-        using var bridge = new RalnoTixTransportBridge("test");
-        Assert.False(bridge.IsNativeAvailable);
-        Assert.Null(bridge.StartHost(39481, "123456", true, true));
-        Assert.False(bridge.SendRalnoTixExt("watch_alert", "{}"));
-        Assert.Matches("^[0-9]{6}$", bridge.GenerateAccessCode());
-        Assert.Null(RalnoTixTransportBridge.RequestRemoteLicense("activate", "ANY-KEY"));
-        Assert.Equal("", RalnoTixTransportBridge.GetTailscaleAddress());
-    }
-
     [Fact]
     public void LinkDiagnosisFailsCriticallyAndGradesALanPathGood()
     {

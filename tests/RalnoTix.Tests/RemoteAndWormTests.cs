@@ -51,6 +51,33 @@ public class RemoteAndWormTests
         Assert.NotEqual(start, worm.HeadS);
     }
 
+    // In the snake game the pointer steers only near the track: far inside the screen it does
+    // nothing, on the track behind the head it turns the worm round.
+    [Fact]
+    public void SnakeGamePointerSteersOnlyNearTheTrack()
+    {
+        var track = new CapsulePerimeterTrack(new WormRect(0, 0, 800, 600));
+        var worm = new CapsuleWormEngine(seed: 7);
+        worm.SyncRestAnchorPoint(null, track);
+        worm.StartSnakeGame(track, []);
+        var behind = track.Sample(worm.HeadS - 200 * worm.Direction).Point;
+        var direction = worm.Direction;
+        worm.Step(1 / 30.0, track, [], new WormStepInput(new WormPoint(400, 300)));
+        Assert.Equal(direction, worm.Direction);
+        worm.Step(1 / 30.0, track, [], new WormStepInput(behind));
+        Assert.Equal(-direction, worm.Direction);
+    }
+
+    // The four-edge setting is the closed loop along all four sides; the arch leaves the bottom.
+    [Fact]
+    public void FourEdgeTrackRunsAlongTheBottom()
+    {
+        var area = new WormRect(0, 0, 800, 600);
+        var bottom = new WormPoint(400, 590);
+        Assert.True(new CapsulePerimeterTrack(area, CapsuleWormTrackMode.FourEdgeLoop).Project(bottom).Error < 10);
+        Assert.True(new CapsulePerimeterTrack(area).Project(bottom).Error > 76);
+    }
+
     [Fact]
     public void LocalisedTemplatesFillTokensInOrder()
     {

@@ -4,7 +4,8 @@
  * --uninstall-service are the elevated service commands WindowsServiceManager relaunches itself
  * with (exit code 0 on success), and anything else opens the main window. The window mode builds
  * the engines, the remote host and the pin manager, starts the agent hook pipe, and gives the
- * remote host up when the service installer signals the takeover event.
+ * remote host up when the service installer signals the takeover event. Closing the window only
+ * hides it; the notification-area icon opens it again, pins windows, opens settings and quits.
  */
 using System.ServiceProcess;
 using System.Windows;
@@ -24,6 +25,7 @@ public partial class App : Application
     PinWindowManager? _pinManager;
     AgentHookPipeServer? _hookServer;
     EventWaitHandle? _takeover;
+    System.Windows.Forms.NotifyIcon? _tray;
 
     internal string? SyncedHookBinaryPath => _hookServer?.SyncedBinaryPath;
 
@@ -54,6 +56,8 @@ public partial class App : Application
     {
         base.OnStartup(e);
         _settings = new SettingsStore();
+        ThemeService.Instance.Apply(_settings.Current.AppearanceMode, _settings.Current.ThemePreset);
+        L10nService.Instance.SetLanguageCode(_settings.Current.LanguageCode);
         var secrets = new DpapiSecretStore();
         _watchEngine = new WatchEngine(_settings, secrets);
         _listenEngine = new ListenEngine(_settings, secrets);
@@ -73,14 +77,40 @@ public partial class App : Application
         var window = new MainWindow(_settings, secrets, _watchEngine, _listenEngine, _remoteHost, _pinManager);
         MainWindow = window;
         window.Show();
+        Tray(window);
         await window.CheckForUpdatesOnLaunchAsync();
         if (window.CanRunBackground && _settings.Current.AutoStartRemoteHost &&
             WindowsServiceManager.QueryStatus() != RalnoTixServiceStatus.Running)
             _remoteHost.StartHost();
     }
 
+    void Tray(MainWindow window)
+    {
+        void Open()
+        {
+            window.Show();
+            window.Activate();
+            window.RevealWorkspace();
+        }
+        var menu = new System.Windows.Forms.ContextMenuStrip();
+        menu.Items.Add("打开 Tally", null, (_, _) => Open());
+        menu.Items.Add("钉住前台窗口", null, (_, _) => window.PinForegroundWindowQuick());
+        menu.Items.Add("选择窗口…", null, (_, _) => { Open(); window.TriggerQuickPinPicker(); });
+        menu.Items.Add("设置", null, (_, _) => { Open(); window.NavigateToSettings(); });
+        menu.Items.Add("退出", null, (_, _) => ShutdownApp());
+        _tray = new System.Windows.Forms.NotifyIcon
+        {
+            Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? System.Drawing.SystemIcons.Application,
+            Text = "Tally",
+            ContextMenuStrip = menu,
+            Visible = true,
+        };
+        _tray.DoubleClick += (_, _) => Open();
+    }
+
     internal void ShutdownApp()
     {
+        if (_tray != null) _tray.Visible = false;
         _hookServer?.Dispose();
         _remoteHost?.Dispose();
         _listenEngine?.Dispose();

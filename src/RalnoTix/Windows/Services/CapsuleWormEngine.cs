@@ -651,7 +651,7 @@ public sealed class CapsuleWormEngine
         if (_manualReverseCooldown <= 0 && input.PointerScreenPoint is { } ptr)
         {
             var proj = track.Project(ptr);
-            if (proj.S <= 76)
+            if (proj.Error <= 76)
             {
                 double delta = track.ShortestSignedDelta(HeadS, proj.S);
                 if (Math.Abs(delta) > 28) Direction = delta >= 0 ? 1 : -1;

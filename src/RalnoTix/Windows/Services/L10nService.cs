@@ -23,17 +23,17 @@ namespace RalnoTix.Windows.Services;
 public sealed class L10nService : INotifyPropertyChanged
 {
     /// <summary>
-    /// Single shared instance; the constructor is private, so all callers see the same language
-    /// state.
-    /// </summary>
-    public static L10nService Instance { get; } = new();
-
-    /// <summary>
     /// These codes are both the catalog file names and the dictionary keys, and they match
     /// ToLanguageCode's outputs so a resolved code can find its catalog.
     /// </summary>
     private static readonly string[] SupportedCodes =
         ["en", "zh-Hans", "zh-Hant", "ja", "ko", "de", "es", "fr", "pt-BR", "ru"];
+
+    /// <summary>
+    /// Single shared instance; the constructor is private, so all callers see the same language
+    /// state. It follows SupportedCodes, which its constructor reads.
+    /// </summary>
+    public static L10nService Instance { get; } = new();
 
     private readonly Dictionary<string, Dictionary<string, string>> _catalogs = new();
 

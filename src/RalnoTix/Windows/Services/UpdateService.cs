@@ -3,7 +3,8 @@
  * update in required-update.json beside settings.json, so the service and the app share the gate.
  * The query is sent as {"channel","currentVersion","forceRefresh"}; the answer is the newest
  * release (UpdateReleaseInfo as JSON) or null. A release that is not newer than this build counts
- * as none. A missing library or a failed query is a failed check with its message.
+ * as none, and a minimum version this build meets is cleared. A missing library or a failed
+ * query is a failed check with its message.
  */
 using System.Diagnostics;
 using System.IO;
@@ -36,14 +37,24 @@ public static class UpdateService
         {
             var request = JsonSerializer.Serialize(new { channel = channel ?? "stable", currentVersion = current, forceRefresh });
             var answer = await Task.Run(() => RalnoTixTransportBridge.CheckAppUpdateJson(request)).ConfigureAwait(false);
-            var release = string.IsNullOrWhiteSpace(answer) ? null : JsonSerializer.Deserialize<UpdateReleaseInfo>(answer, Json);
-            if (release is not null && !IsNewer(release.Version, current)) release = null;
-            return new UpdateCheckResult(true, release, current, null);
+            return new UpdateCheckResult(true, ReadRelease(answer, current), current, null);
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or JsonException)
         {
             return new UpdateCheckResult(false, null, current, ex.Message);
         }
+    }
+
+    /// <summary>
+    /// The release in a check's answer: none unless it is newer than this build, and no longer
+    /// required when this build already meets its minimum version.
+    /// </summary>
+    internal static UpdateReleaseInfo? ReadRelease(string? answer, string current)
+    {
+        var release = string.IsNullOrWhiteSpace(answer) ? null : JsonSerializer.Deserialize<UpdateReleaseInfo>(answer, Json);
+        if (release is null || !IsNewer(release.Version, current)) return null;
+        if (release.MinimumVersion is { } minimum && !IsNewer(minimum, current)) release.MinimumVersion = null;
+        return release;
     }
 
     public static void SaveRequiredUpdate(UpdateReleaseInfo? release)

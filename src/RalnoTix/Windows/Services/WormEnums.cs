@@ -7,6 +7,6 @@ public enum WormMood { Idle, Crawling, Peeking, Stalking, AlertDash, Chomping, D
 public enum WormParticleKind { Crumb, Puff, Heart, Sparkle, Exclamation }
 public enum WormFoodKind { Treat, Star, Hazard }
 public enum WormAppReactionKind { None, Approaching, BeingEaten, InsideBelly, PoppingOut }
-public enum CapsuleWormTrackMode { BottomRope, ThreeEdgeArch, FourEdge, FourEdgeLoop }
+public enum CapsuleWormTrackMode { BottomRope, ThreeEdgeArch, FourEdgeLoop }
 public enum CapsuleWormPatrolPace { Off, Calm, Playful, Continuous }
 public enum CapsulePerimeterEdge { Bottom, Right, Top, Left }

@@ -111,10 +111,10 @@ public partial class MainWindow
     {
         if (_initializingControls) return;
         if (WormTrackModeCombo.SelectedItem is not ComboBoxItem item) return;
-        // Only the exact tag "fourEdge" selects FourEdge; anything else, including null, is
+        // Only the exact tag "fourEdge" selects FourEdgeLoop; anything else, including null, is
         // BottomRope.
         _settings.Current.CapsuleWormTrackMode = item.Tag?.ToString() == "fourEdge"
-            ? CapsuleWormTrackMode.FourEdge
+            ? CapsuleWormTrackMode.FourEdgeLoop
             : CapsuleWormTrackMode.BottomRope;
         _settings.Save();
         _pinManager.ApplyClotheslineSettings();

@@ -285,16 +285,29 @@ public sealed class PinWindowManager
         var cursor = System.Windows.Forms.Cursor.Position;
         var frame = _worm.Step(dt, track, targets, new WormStepInput(new WormPoint(cursor.X, cursor.Y)));
         _wormCanvas.Children.Clear();
-        foreach (var segment in frame.Segments)
+        void Draw(FrameworkElement element, double left, double top)
         {
-            var body = new Ellipse
+            Canvas.SetLeft(element, left - area.Left);
+            Canvas.SetTop(element, top - area.Top);
+            _wormCanvas.Children.Add(element);
+        }
+        void Dot(WormPoint center, double radius, Brush fill) =>
+            Draw(new Ellipse { Width = radius * 2, Height = radius * 2, Fill = fill }, center.X - radius, center.Y - radius);
+        foreach (var segment in frame.Segments)
+            Dot(segment.Center, segment.Radius, segment.Index == 0 ? Brushes.MediumSeaGreen : Brushes.LightGreen);
+        // The snake game's food, super fruit (at the track beside its pin) and score box.
+        if (frame.MiniGame is { } game)
+        {
+            foreach (var food in game.Foods)
+                Dot(food.ScreenPoint, 7, food.Kind switch { WormFoodKind.Star => Brushes.Gold, WormFoodKind.Hazard => Brushes.Crimson, _ => Brushes.Orange });
+            if (targets.FirstOrDefault(t => t.Id == game.SuperFruitPinId) is { } fruit)
+                Dot(track.Sample(track.Project(new WormPoint(fruit.ScreenRect.MidX, fruit.ScreenRect.MidY)).S).Point, 11, Brushes.MediumOrchid);
+            var hud = game.HudScreenFrame;
+            Draw(new TextBlock
             {
-                Width = segment.Radius * 2, Height = segment.Radius * 2,
-                Fill = segment.Index == 0 ? Brushes.MediumSeaGreen : Brushes.LightGreen,
-            };
-            Canvas.SetLeft(body, segment.Center.X - area.Left - segment.Radius);
-            Canvas.SetTop(body, segment.Center.Y - area.Top - segment.Radius);
-            _wormCanvas.Children.Add(body);
+                Text = $"{game.Score}  ×{game.Combo}  ★{game.HighScore}", Width = hud.Width, Height = hud.Height,
+                Background = Brushes.Black, Foreground = Brushes.White, TextAlignment = TextAlignment.Center,
+            }, hud.Left, hud.Top);
         }
         var config = _worm.Config;
         if (config.MiniGameHighScore != _settings.Current.CapsuleWormHighScore || config.LifetimeEatenCount != _settings.Current.CapsuleWormLifetimeEaten)
