@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using RalnoTix.Windows.Bridge;
+using RalnoTix.Windows.Services;
 using RalnoTix.Windows.Services.Diagnostics;
 using Xunit;
 
@@ -47,7 +48,7 @@ public class TransportTests
     // The licence server refuses every code and the unbinding and reports the free tier, no update
     // is offered, and endpoint overrides are checked before they are kept.
     [Fact]
-    public void LicenceCodesAreRefusedAndNoUpdateIsOffered()
+    public async Task LicenceCodesAreRefusedAndNoUpdateIsOffered()
     {
         using var bridge = new RalnoTixTransportBridge("test");
         JsonElement Licence(string action, string code) =>
@@ -58,8 +59,8 @@ public class TransportTests
         var status = Licence("refresh", "");
         Assert.Equal("FREE", status.GetProperty("kind").GetString());
         Assert.False(status.GetProperty("bound").GetBoolean());
-        var update = RalnoTixTransportBridge.CheckAppUpdateJson("""{"channel":"stable","currentVersion":"0.0.1","forceRefresh":true}""");
-        Assert.Equal(JsonValueKind.Null, JsonDocument.Parse(update!).RootElement.ValueKind);
+        var update = await UpdateService.CheckForUpdatesAsync("stable", true);
+        Assert.True(update is { IsSuccess: true, Release: null });
         Assert.Equal("", RalnoTixTransportBridge.GetTailscaleAddress());
 
         var settings = new NetworkOperationsSettings("https://coord.example", "https://relay.example", "key");
