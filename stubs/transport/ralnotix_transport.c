@@ -75,7 +75,7 @@ typedef struct {
     void *diag_ctx;
 } runtime;
 
-static char g_config_dir[1024], g_cache_dir[1024];
+static char g_config_dir[1024];
 
 static void random_bytes(uint8_t *buf, size_t n)
 {
@@ -170,11 +170,11 @@ static void load_identity(runtime *rt)
     write_file(rt->config_dir, IDENTITY_FILE, text);
 }
 
+/* Only the config folder is kept: nothing here caches. */
 API int openuu_set_app_dirs(const char *config_dir, const char *cache_dir)
 {
     if (!config_dir || !cache_dir) return ERR_ARGS;
     snprintf(g_config_dir, sizeof g_config_dir, "%s", config_dir);
-    snprintf(g_cache_dir, sizeof g_cache_dir, "%s", cache_dir);
     return OK;
 }
 
