@@ -117,6 +117,9 @@ public class CoreTests
         Assert.Equal(86400, yesterday.PrevTo - yesterday.PrevFrom);
         Assert.True(yesterday.Hourly);
         Assert.Equal(new DateTime(2027, 2, 1), Fmt.Local(Period.Of(Period.Month, at).PrevFrom));
+        // Late in a month longer than the one before, the comparison ends where this month starts.
+        var lateMarch = Period.Of(Period.Month, new DateTime(2027, 3, 30, 12, 0, 0));
+        Assert.Equal(lateMarch.From, lateMarch.PrevTo);
     }
 
     [Fact]

@@ -18,8 +18,9 @@ public static class Paths
 
 	/// <summary>
 	/// The service writes here and the room reads here, and those are different users. A private
-	/// directory would be unusable to the one that is not the SYSTEM service, and Modify still
-	/// does not let anyone weaken the ACL, so this costs nothing.
+	/// directory would be unusable to the one that is not the SYSTEM service, so users may read
+	/// and write the files, but not delete or replace them, nor weaken the ACL. The rule replaces
+	/// any wider one an earlier start gave them.
 	/// </summary>
 	public static void EnsureDataDir()
 	{
@@ -28,9 +29,9 @@ public static class Paths
 		try
 		{
 			var acl = info.GetAccessControl();
-			acl.AddAccessRule(new FileSystemAccessRule(
+			acl.SetAccessRule(new FileSystemAccessRule(
 				new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
-				FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+				FileSystemRights.ReadAndExecute | FileSystemRights.Write, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
 				PropagationFlags.None, AccessControlType.Allow));
 			info.SetAccessControl(acl);
 		}

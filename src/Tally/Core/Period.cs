@@ -33,10 +33,12 @@ public sealed class Period
 				_ => (today, today.AddDays(1), today.AddDays(-1), "Today", "this time yesterday"),
 			};
 
-		// The comparison always covers the same length of time, so it never draws a partial
-		// day against a whole one (comparing Tuesday so far against all of Monday, say).
+		// The comparison covers the same length of time, so it never draws a partial day against
+		// a whole one (comparing Tuesday so far against all of Monday, say), but it never runs
+		// past the start of this range: late in March, all of February is the comparison.
 		var mark = now < to ? now : to;
 		var span = mark - from;
+		var pTo = pFrom + span < from ? pFrom + span : from;
 
 		return new Period
 		{
@@ -45,7 +47,7 @@ public sealed class Period
 			From = Fmt.Unix(from),
 			To = Fmt.Unix(to),
 			PrevFrom = Fmt.Unix(pFrom),
-			PrevTo = Fmt.Unix(pFrom + span),
+			PrevTo = Fmt.Unix(pTo),
 			BucketSec = kind is Today or Yesterday ? 3600 : 86400,
 		};
 	}
