@@ -1,7 +1,7 @@
 /*
  * Keeps the app settings in memory and writes them to settings.json after a short delay. Save
- * marks the state dirty and re-arms the timer. Flush serializes under the lock and writes the file
- * outside it, and it runs from the timer, a direct call, process exit or Dispose. A missing or
+ * marks the state dirty and re-arms the timer. Flush serializes and writes the file under the lock,
+ * and it runs from the timer, a direct call, process exit or Dispose. A missing or
  * unreadable file loads as default settings.
  */
 using System.Text.Json;
@@ -83,16 +83,17 @@ public sealed class SettingsStore : IDisposable
             _debounceTimer.Change(Timeout.Infinite, Timeout.Infinite);
             try { json = JsonSerializer.Serialize(Current, JsonOpts); }
             catch { return; }
+            // The file is written to a temp file and then moved over settings.json, so a failed
+            // write leaves the old file in place. Write errors are swallowed. Writing under the
+            // lock keeps a concurrent flush from sharing the temp file or landing an older copy.
+            try
+            {
+                var tmpPath = _settingsPath + ".tmp";
+                File.WriteAllText(tmpPath, json);
+                File.Move(tmpPath, _settingsPath, overwrite: true);
+            }
+            catch { }
         }
-        // The file is written to a temp file and then moved over settings.json, so a failed write
-        // leaves the old file in place. Write errors are swallowed.
-        try
-        {
-            var tmpPath = _settingsPath + ".tmp";
-            File.WriteAllText(tmpPath, json);
-            File.Move(tmpPath, _settingsPath, overwrite: true);
-        }
-        catch { }
     }
 
     public void SetLaunchAtLogin(bool enabled)

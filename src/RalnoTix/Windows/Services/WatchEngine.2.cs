@@ -280,8 +280,9 @@ public sealed partial class WatchEngine : IDisposable
                     b.Alerts.Clear();
                     // 更新标题后重置签名与积攒。
                     foreach (var s in b.Signals.Values) { s.Pending = null; s.BufferedDeltas.Clear(); s.Signature = null; }
+                    // As with a focus change, the in-flight request is cancelled and released.
                     ++b.WindowRevision;
-                    ++b.Revision;
+                    ++b.Revision; b.Request?.Cancel(); b.Request = null; b.Thinking = false; b.Partial = "";
                     if (!b.Paused) { b.Status = /* bot-watching */ "正在关注"; }
                     break;
                 // Unknown actions return without a refresh. Only cases that break reach the

@@ -401,7 +401,7 @@ public sealed partial class WatchEngine : IDisposable
                                             // Consecutive identical additions are kept once; each
                                             // is cut to 400 characters and only the last three
                                             // remain.
-                                            if (state.BufferedDeltas.Count == 0 || !(state.BufferedDeltas.Last() == added))
+                                            if (state.BufferedDeltas.Count == 0 || !(state.BufferedDeltas.Last() == added.Substring(0, Math.Min(400, added.Length))))
                                             {
                                                 state.BufferedDeltas.Add(added.Substring(0, Math.Min(400, added.Length)));
                                                 if (state.BufferedDeltas.Count > 3)

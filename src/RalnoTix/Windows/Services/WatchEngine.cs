@@ -106,7 +106,10 @@ public sealed partial class WatchEngine : IDisposable
         try
         {
             if (!Directory.Exists(BotArtifact.Root)) return;
-            if (File.Exists(_profilePath)) _profiles = JsonSerializer.Deserialize<BotProfile[]>(File.ReadAllText(_profilePath)) ?? Array.Empty<BotProfile>();
+            // An unreadable profiles file or record is reported and skipped; the rest still loads.
+            if (File.Exists(_profilePath))
+                try { _profiles = JsonSerializer.Deserialize<BotProfile[]>(File.ReadAllText(_profilePath)) ?? Array.Empty<BotProfile>(); }
+                catch (Exception ex) when (ex is JsonException or IOException) { BotError = ex.Message; }
             foreach (var folder in Directory.EnumerateDirectories(BotArtifact.Root))
             {
                 var file = Path.Combine(folder, "record.json");
@@ -116,7 +119,7 @@ public sealed partial class WatchEngine : IDisposable
                     var record = JsonSerializer.Deserialize<BotArtifact>(File.ReadAllText(file));
                     if (record is not null && record.Id == id) _records.Add(record);
                 }
-                catch (JsonException) { BotError = "一份笔记无法读取"; }
+                catch (Exception ex) when (ex is JsonException or IOException) { BotError = "一份笔记无法读取"; }
             }
             // Newest Started first.
             _records.Sort((a, b) => b.Started.CompareTo(a.Started));

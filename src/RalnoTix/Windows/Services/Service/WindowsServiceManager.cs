@@ -211,7 +211,7 @@ public static class WindowsServiceManager
         if (!ok && QueryStatus() == RalnoTixServiceStatus.Running) return (true, "Running");
 
         if (ok) await WaitForServiceStateAsync(System.ServiceProcess.ServiceControllerStatus.Running, 10000, ct).ConfigureAwait(false);
-        return (ok || QueryStatus() == RalnoTixServiceStatus.Running, outMsg);
+        return (QueryStatus() == RalnoTixServiceStatus.Running, outMsg);
     }
 
     public static async Task<(bool ok, string message)> RestartAsync(CancellationToken ct = default)

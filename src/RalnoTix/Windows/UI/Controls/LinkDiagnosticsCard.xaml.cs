@@ -55,7 +55,7 @@ public partial class LinkDiagnosticsCard : UserControl
         TitleText!.Text = l10n.Get("tab.link_diagnostics", "Link Diagnostics");
         ModeDescText!.Text = l10n.Get("diag.mode_probe_desc", "Runs a ~4-second encrypted speed & jitter check without disrupting active sessions.");
         StartTargetBtn!.Content = l10n.Get("diag.start_btn", "Start Check");
-        StartLiveBtn!.Content = l10n.Get("diag.live_session_tag", "Check Live Link");
+        StartLiveBtn!.Content = l10n.Get("diag.start_live_btn", "Check Live Link");
         CancelDiagBtn!.Content = l10n.Get("btn.cancel", "Cancel");
         CopyRulesBtn!.Content = l10n.Get("diag.btn_copy_proxy_rules", "Copy Direct Rules");
         CopyProxyAiBtn!.Content = l10n.Get("diag.btn_copy_proxy_ai", "Copy Proxy AI Prompt");

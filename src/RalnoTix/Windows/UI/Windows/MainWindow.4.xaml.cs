@@ -639,8 +639,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The hint reads the in-process host's port even when service pairing supplies the port, and
-    /// falls back to 39481 when it is 0.
+    /// The hint reads the port from the service pairing when present, otherwise from the
+    /// in-process host, and falls back to 39481 when it is 0.
     /// </summary>
     private void UpdateQrModeHint()
     {
@@ -648,7 +648,7 @@ public partial class MainWindow
         RalnoTix.Windows.UI.Styles.FluidAttachedProps.SetIsActive(QrModeWebBtn, _qrModeWeb);
         QrHintLabel.Text = _qrModeWeb
             ? L10nService.Instance["settings.remote.web_qr_hint"]
-            : L10nService.Instance.Format("settings.remote.qr_hint", _remoteHost.BoundPort > 0 ? _remoteHost.BoundPort : 39481);
+            : L10nService.Instance.Format("settings.remote.qr_hint", (_servicePairing?.Port ?? _remoteHost.BoundPort) is > 0 and var port ? port : 39481);
     }
 
     private void OnQrModeAppClicked(object sender, RoutedEventArgs e)

@@ -119,11 +119,15 @@ public partial class MainWindow : Window
     {
       // The token goes to both Task.Run and AskAgent, so a cancel before the work starts skips it,
       // and a cancel during the work reaches the engine.
-      _chat = await Task.Run(() => _watchEngine.AskAgent(new AgentBrief(question, BotProject.Text), PopulatedAgent(), cancellation.Token), cancellation.Token);
+      var chat = await Task.Run(() => _watchEngine.AskAgent(new AgentBrief(question, BotProject.Text), PopulatedAgent(), cancellation.Token), cancellation.Token);
+      // A reset while the engine finished drops the answer, so it never lands in a fresh
+      // conversation.
+      cancellation.Token.ThrowIfCancellationRequested();
+      _chat = chat;
       // A null answer shows a fixed fallback text instead of a blank pane.
       BotAnswer.Text = _chat.Answer ?? "没有回答。";
     }
-    catch (OperationCanceledException) { }
+    catch (Exception stale) when (stale is OperationCanceledException || cancellation.IsCancellationRequested) { }
     catch (Exception exception) { BotError.Text = exception.Message; BotAnswer.Text = $"置顶 · {question}\n该问题无法查询：{exception.Message}"; }
     finally { if (ReferenceEquals(_asking, cancellation)) _asking = null; RefreshBots(); }
   }
