@@ -401,9 +401,10 @@ public sealed partial class WatchEngine : IDisposable
                                             // Consecutive identical additions are kept once; each
                                             // is cut to 400 characters and only the last three
                                             // remain.
-                                            if (state.BufferedDeltas.Count == 0 || !(state.BufferedDeltas.Last() == added.Substring(0, Math.Min(400, added.Length))))
+                                            var kept = added.Substring(0, Math.Min(400, added.Length));
+                                            if (state.BufferedDeltas.Count == 0 || !(state.BufferedDeltas.Last() == kept))
                                             {
-                                                state.BufferedDeltas.Add(added.Substring(0, Math.Min(400, added.Length)));
+                                                state.BufferedDeltas.Add(kept);
                                                 if (state.BufferedDeltas.Count > 3)
                                                 {
                                                     state.BufferedDeltas.RemoveAt(0);
