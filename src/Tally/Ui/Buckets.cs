@@ -1,4 +1,4 @@
-using Core = Tally.Core.Fmt;
+using Tally.Core;
 
 namespace Tally.Ui;
 
@@ -17,12 +17,12 @@ public sealed class Buckets
     public string[] Tips = Array.Empty<string>();
     public int LabelEvery = 1;
 
-    private readonly Tally.Core.Period _period;
+    private readonly Period _period;
 
-    public Buckets(Tally.Core.Period p)
+    public Buckets(Period p)
     {
         _period = p;
-        var from = Core.Fmt.Local(p.From);
+        var from = Fmt.Local(p.From);
 
         // Hourly periods are always 24 buckets, labelled 00:00 to 23:00.
         if (p.Hourly)
@@ -35,7 +35,7 @@ public sealed class Buckets
         else
         {
             // Date span, so DST does not give a fall-back day 25 hours.
-            Count = (int)Math.Round((Core.Fmt.Local(p.To) - from).TotalDays);
+            Count = (int)Math.Round((Fmt.Local(p.To) - from).TotalDays);
             // Every third label on longer ranges so they do not overlap.
             LabelEvery = Count <= 10 ? 1 : 3;
             var days = Enumerable.Range(0, Count).Select(i => from.AddDays(i)).ToArray();
@@ -48,12 +48,12 @@ public sealed class Buckets
     {
         int i = _period.Hourly
             ? (int)((ts - _period.From) / 3600)
-            : (Core.Fmt.Local(ts).Date - Core.Fmt.Local(_period.From).Date).Days;
+            : (Fmt.Local(ts).Date - Fmt.Local(_period.From).Date).Days;
         return i < 0 || i >= Count ? -1 : i;
     }
 
     /// <summary>The top apps, one per series colour, stacked, with the rest collected as "Everything else".</summary>
-    public List<StackSeries> ByApp(List<Tally.Core.UsageRow> rows, Dictionary<int, Tally.Core.AppRow> apps)
+    public List<StackSeries> ByApp(List<UsageRow> rows, Dictionary<int, AppRow> apps)
     {
         // Ranked by total across the whole period, at most one app per series colour.
         var top = rows.GroupBy(r => r.App).OrderByDescending(g => g.Sum(r => r.Total))
@@ -80,7 +80,7 @@ public sealed class Buckets
     }
 
     /// <summary>Network traffic: downloaded above zero, uploaded mirrored below.</summary>
-    public List<StackSeries> DownUp(List<Tally.Core.UsageRow> rows)
+    public List<StackSeries> DownUp(List<UsageRow> rows)
     {
         var down = new StackSeries { Name = "Downloaded", Fill = Kit.DownColor, Values = new double[Count] };
         var up = new StackSeries { Name = "Uploaded", Fill = Kit.UpColor, Values = new double[Count] };

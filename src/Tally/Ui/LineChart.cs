@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
-using Core = Tally.Core.Fmt;
+using Tally.Core;
 
 namespace Tally.Ui;
 
@@ -236,7 +236,7 @@ public sealed class LineChart : FrameworkElement
         long t0 = (from + off + step - 1) / step * step - off;
         for (long t = t0; t <= to; t += step)
         {
-            var label = Text(Core.Fmt.Local(t).ToString(fmt), Kit.Dim);
+            var label = Text(Fmt.Local(t).ToString(fmt), Kit.Dim);
             double px = x(t) - label.Width / 2;
             // Labels that would be cut off at either edge are dropped.
             if (px >= 0 && px + label.Width <= ActualWidth)
@@ -263,7 +263,7 @@ public sealed class LineChart : FrameworkElement
         dc.DrawLine(new Pen(Kit.Faint, 1), new Point(cx, top), new Point(cx, bottom));
 
         var lines = new List<(FormattedText, Brush?)>();
-        lines.Add((Text(Core.Fmt.Local(Times[i]).ToString(to - from > 2592000 ? "d MMM yyyy" : to - from > 86400 ? "ddd d MMM HH:mm" : "HH:mm"), Kit.Dim), null));
+        lines.Add((Text(Fmt.Local(Times[i]).ToString(to - from > 2592000 ? "d MMM yyyy" : to - from > 86400 ? "ddd d MMM HH:mm" : "HH:mm"), Kit.Dim), null));
         foreach (var s in Series)
         {
             if (i >= s.Values.Length || double.IsNaN(s.Values[i])) continue;

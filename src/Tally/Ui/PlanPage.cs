@@ -33,8 +33,8 @@ public sealed class PlanPage : PageBase
             // A network is listed if it has a plan, even a virtual one, or if its kind is neither
             // "virtual" nor "unknown". The time is taken once, so every card is worked out against
             // the same moment.
-            return App.Data.Networks().Where(n => n.PlanGb > 0 || n.Kind is not ("virtual" or "unknown"))
-                .Select(n => (n, Core.PlanStatus.For(n, App.Data, at))).ToList();
+            return App.Data.Networks().Where(n => n.PlanGb > 0 || n.Kind is not (NetKind.Virtual or NetKind.Unknown))
+                .Select(n => (n, PlanStatus.For(n, App.Data, at))).ToList();
         }, rows =>
         {
             // The cards are rebuilt only when the page is not showing this list or the set of
@@ -92,9 +92,9 @@ public sealed class PlanPage : PageBase
                 // plan.
                 saved();
             };
-            var head = Kit.Line_(10, Kit.T(net.Name, 16, null, true, false), Kit.T(net.KindName + (net.Adapter == "" ? "" : "  ·  " + net.Adapter), 12, Kit.Dim, false, false));
+            var head = Kit.Flow(10, Kit.T(net.Name, 16, null, true, false), Kit.T(net.KindName + (net.Adapter == "" ? "" : "  ·  " + net.Adapter), 12, Kit.Dim, false, false));
             Root = Kit.Card(Kit.Stack(14, head,
-                Kit.Line_(8, "Monthly allowance", _gb, "GB", "     Renews on day", _day, "of the month", "  ", save, _note),
+                Kit.Flow(8, "Monthly allowance", _gb, "GB", "     Renews on day", _day, "of the month", "  ", save, _note),
                 _meter,
                 Kit.Row(_used, _left, _projected, _days),
                 _cycle), 16);
