@@ -26,7 +26,7 @@ public sealed class MainWindow : Window
         Padding = new Thickness(26, 0, 14, 0),
     };
 
-    readonly TextBlock _title = Kit.T(size: 22, weight: true);
+    readonly TextBlock _title = Kit.T(size: 22, semibold: true);
     readonly TextBlock _status = Kit.T("Starting…", 12, Kit.Dim, wrap: true);
     readonly Ellipse _statusDot = Kit.Dot(Kit.Grey, 9);
 
@@ -49,7 +49,7 @@ public sealed class MainWindow : Window
     /// Set before closing for real; while false, closing the window only hides it.
     /// </summary>
     public bool Quitting;
-    readonly TextBlock _licence = Kit.T("", 12, Kit.Dim, weight: true);
+    readonly TextBlock _licence = Kit.T("", 12, Kit.Dim, semibold: true);
 
     [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
     static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
@@ -69,19 +69,19 @@ public sealed class MainWindow : Window
 
         // Pages must be registered before the sidebar is built, because the nav panel is filled
         // from _nav in registration order.
-        page("Overview", "\uE80F", new OverviewPage());
-        page("Apps", "\uE71D", new AppsPage());
-        page("Live", "\uE9D9", new LivePage());
-        page("Plans", "\uE9D2", new PlanPage());
-        page("Settings", "\uE713", new SettingsPage());
-        page("Licence", "\uE8D7", new LicencePage());
+        AddPage("Overview", "\uE80F", new OverviewPage());
+        AddPage("Apps", "\uE71D", new AppsPage());
+        AddPage("Live", "\uE9D9", new LivePage());
+        AddPage("Plans", "\uE9D2", new PlanPage());
+        AddPage("Settings", "\uE713", new SettingsPage());
+        AddPage("Licence", "\uE8D7", new LicencePage());
 
         // a page may open another one
         Kit.Navigate = Go;
 
         var side = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(22, 22, 0, 22) };
         side.Children.Add(Logo());
-        var name = Kit.T("Tally", 19, weight: true);
+        var name = Kit.T("Tally", 19, semibold: true);
         name.Margin = new Thickness(11, 0, 0, 0);
         name.VerticalAlignment = VerticalAlignment.Center;
         side.Children.Add(name);
@@ -287,7 +287,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>A left-nav page, switched between with its tile.</summary>
-    void page(string key, string glyph, PageBase page)
+    void AddPage(string key, string glyph, PageBase page)
     {
         _pages[key] = page;
         // All tiles share one group so checking one unchecks the rest, and each Checked event

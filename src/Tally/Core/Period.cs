@@ -27,8 +27,8 @@ public sealed class Period
 			kind switch
 			{
 				Yesterday => (today.AddDays(-1), today, today.AddDays(-2), "Yesterday", "the day before"),
-				Week => weekRange(today),
-				Month => monthRange(today),
+				Week => WeekRange(today),
+				Month => MonthRange(today),
 				Last30 => (today.AddDays(-29), today.AddDays(1), today.AddDays(-59), "Last 30 days", "the 30 days before"),
 				_ => (today, today.AddDays(1), today.AddDays(-1), "Today", "this time yesterday"),
 			};
@@ -52,14 +52,14 @@ public sealed class Period
 		};
 	}
 
-	private static (DateTime, DateTime, DateTime, string, string) weekRange(DateTime today)
+	private static (DateTime, DateTime, DateTime, string, string) WeekRange(DateTime today)
 	{
 		var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
 		return (monday, monday.AddDays(7), monday.AddDays(-7),
 			"This week", "this point last week");
 	}
 
-	private static (DateTime, DateTime, DateTime, string, string) monthRange(DateTime today)
+	private static (DateTime, DateTime, DateTime, string, string) MonthRange(DateTime today)
 	{
 		var first = new DateTime(today.Year, today.Month, 1);
 		var prev = first.AddMonths(-1);

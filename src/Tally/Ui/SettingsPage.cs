@@ -25,7 +25,7 @@ public sealed class SettingsPage : PageBase
 
     private static CheckBox Check(string text) => new() { Content = text, Foreground = Kit.Fg, FontSize = 13, VerticalContentAlignment = VerticalAlignment.Center };
 
-    private static FrameworkElement Line(params object[] parts) { var p = Kit.Line_(8, parts); p.Margin = new(0, 0, 0, 10); return p; }
+    private static FrameworkElement Line(params object[] parts) { var p = Kit.Flow(8, parts); p.Margin = new(0, 0, 0, 10); return p; }
 
     public SettingsPage()
     {

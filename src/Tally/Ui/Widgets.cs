@@ -28,7 +28,7 @@ public sealed class Stat : StackPanel
 
     public Stat(string label, double size = 26)
     {
-        _value = Kit.T("–", size, weight: true);
+        _value = Kit.T("–", size, semibold: true);
         Children.Add(Kit.Caption(label));
         Children.Add(_value);
         Children.Add(_sub);
