@@ -26,7 +26,7 @@ public sealed class Recorder
 
     // Whatever came in on this minute; written out when the clock turns.
     readonly object _gate = new();
-    Dictionary<(int App, int Net, int Priv), Bytes> _minute = new();
+    Dictionary<(int App, int Net, int Scope), Bytes> _minute = new();
     Dictionary<int, Bytes> _live = new();
 
     readonly ConcurrentQueue<AppIdentity> _newApps = new();
@@ -224,7 +224,7 @@ public sealed class Recorder
         var (local, them) = mineD ? (destination, source) : (source, destination);
         if (IPAddress.IsLoopback(local) || IPAddress.IsLoopback(them)) return;
 
-        // LAN traffic is counted apart, as the Priv part of the minute key.
+        // LAN traffic is counted apart, as the Scope part of the minute key.
         bool lan = NetMap.IsLocal(them);
 
         // Neither address is one of ours, so the map may be out of date:
@@ -390,7 +390,7 @@ public sealed class Recorder
 
     void Flush()
     {
-        Dictionary<(int App, int Net, int Priv), Bytes> m;
+        Dictionary<(int App, int Net, int Scope), Bytes> m;
         lock (_gate)
         {
             // Returning early avoids writing an empty minute.
@@ -399,14 +399,14 @@ public sealed class Recorder
             _minute = new Dictionary<(int, int, int), Bytes>();
         }
 
-        _db.AddUsage(_bucket, m.Select(p => (p.Key.App, p.Key.Net, p.Key.Priv, p.Value.Down, p.Value.Up)).ToList());
+        _db.AddUsage(_bucket, m.Select(p => (p.Key.App, p.Key.Net, p.Key.Scope, p.Value.Down, p.Value.Up)).ToList());
 
         // Mark each network used in this minute as seen, with the names it
         // has now.
         lock (_netById)
             foreach (int net in m.Keys.Select(k => k.Net).Distinct())
-                if (_netById.TryGetValue(net, out var id))
-                    _db.NetId(id.Key, id.Kind, id.Name, id.Adapter, _bucket);
+                if (_netById.TryGetValue(net, out var identity))
+                    _db.NetId(identity.Key, identity.Kind, identity.Name, identity.Adapter, _bucket);
     }
 
     // ---------------------------------------------------------------------
@@ -427,7 +427,7 @@ public sealed class Recorder
 
         // Over the last hour, from the minutes already written.
         if (_cfg is { HeavyAlerts: true, HeavyGb: > 0 })
-            foreach (var row in _db.Recent(now - 3600).Where(r => r.Total >= _cfg.HeavyGb * 1073741824))
+            foreach (var row in _db.Recent(now - 3600).Where(r => r.Total >= _cfg.HeavyGb * Fmt.Gb))
                 _db.AddAlert($"heavy:{row.App}", 1,
                              $"{AppName(row.App)} used {Fmt.Size(row.Total)} in the last hour",
                              $"That is over the {_cfg.HeavyGb:0.##} GB an hour set in Tally.", 3600, false);
