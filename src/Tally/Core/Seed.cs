@@ -13,7 +13,7 @@ public static class Seed
         var win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
         // name, path, publisher, daily use in MB, and the share of it sent
-        var apps = new (string Name, string Path, string Publisher, double Mb, double FromServer)[]
+        var apps = new (string Name, string Path, string Publisher, double Mb, double SentShare)[]
         {
             ("Google Chrome",   $"{pf}\\Google\\Chrome\\Application\\chrome.exe", "Google LLC", 220, 0.06),
             ("Microsoft Edge",  $"{pf} (x86)\\Microsoft\\Edge\\Application\\msedge.exe", "Microsoft Corporation", 90, 0.07),
@@ -26,12 +26,12 @@ public static class Seed
 
         // The key is the lowercased path. Every app is dated 44 days back, before the first seeded
         // minute's baseline would matter.
-        var ids = apps.Select(a => db.AppId(a.Path.ToLowerInvariant(), a.Name, a.Path, a.Publisher, now - 44 * 86400).Item1).ToArray();
-        int update = db.AppId("svc:wuauserv", "Windows Update", $"{win}\\System32\\svchost.exe", "Microsoft Corporation", now - 44 * 86400).Item1;
+        var ids = apps.Select(a => db.AppId(a.Path.ToLowerInvariant(), a.Name, a.Path, a.Publisher, now - 44 * 86400).id).ToArray();
+        int update = db.AppId("svc:wuauserv", "Windows Update", $"{win}\\System32\\svchost.exe", "Microsoft Corporation", now - 44 * 86400).id;
 
-        int wifi = db.NetId("wifi:Home 5G", "wifi", "Home 5G", "Intel(R) Wi-Fi 6 AX201", now - 3 * 86400);
-        int lan = db.NetId("eth:Ethernet", "ethernet", "Ethernet", "Realtek PCIe GbE Family Controller", now);
-        int mobile = db.NetId("wifi:Pixel 8", "hotspot", "Pixel 8", "Intel(R) Wi-Fi 6 AX201", now - 86400);
+        int wifi = db.NetId("wifi:Home 5G", NetKind.Wifi, "Home 5G", "Intel(R) Wi-Fi 6 AX201", now - 3 * 86400);
+        int lan = db.NetId("eth:Ethernet", NetKind.Ethernet, "Ethernet", "Realtek PCIe GbE Family Controller", now);
+        int mobile = db.NetId("wifi:Pixel 8", NetKind.Hotspot, "Pixel 8", "Intel(R) Wi-Fi 6 AX201", now - 86400);
 
         db.SavePlan(lan, 500, 5);
         db.SavePlan(mobile, 30, 1);
@@ -62,10 +62,10 @@ public static class Seed
                 // Dividing by 0.35 makes up for the 35% keep rate above. For Chrome this is
                 // 220×1048576/60/0.35, about 11 MB per kept minute, scaled by 0.2 to 1.8.
                 double mb = apps[i].Mb * 1048576 / 60 / 0.35 * (0.2 + rng.NextDouble() * 1.6);
-                // FromServer is the share sent: it is the upload part, and the rest is download.
-                long down = (long)(mb * (1 - apps[i].FromServer));
+                // SentShare is the share sent: it is the upload part, and the rest is download.
+                long down = (long)(mb * (1 - apps[i].SentShare));
 
-                rows.Add((ids[i], net, 0, down, (long)(mb * apps[i].FromServer)));
+                rows.Add((ids[i], net, 0, down, (long)(mb * apps[i].SentShare)));
             }
 
             if (local.Hour == 11 && local.Day % 4 == 0 && net != mobile)
