@@ -33,7 +33,7 @@ public sealed class AppsPage : PageBase
 
     public AppsPage()
     {
-        _pills = Kit.Pills(new[] { ("Today", 0), ("Yesterday", 1), ("This week", 2), ("This month", 3), ("Last 30 days", 4) }, _kind, k => { _kind = k; Load(); });
+        _pills = Kit.Pills(new[] { ("Today", Period.Today), ("Yesterday", Period.Yesterday), ("This week", Period.Week), ("This month", Period.Month), ("Last 30 days", Period.Last30) }, _kind, k => { _kind = k; Load(); });
         var export = new Button { Content = "Export this table" };
         var dump = new Button { Content = "Export every reading" };
         export.Click += delegate { Export("tally-apps", "apps", (p, f) => Tally.Core.Export.Apps(App.Data, p.From, p.To, View.Net, View.Scope, f)); };
@@ -84,7 +84,7 @@ public sealed class AppsPage : PageBase
             // Checking a pill that is not yet checked fires its handler, which already calls Load,
             // so returning here avoids loading twice. If the pill was already checked no event
             // fires and Load below must run.
-            var pill = _pills.Children.OfType<RadioButton>().First(p => (int)p.Tag == kind);
+            var pill = _pills.Children.OfType<RadioButton>().First(b => (int)b.Tag == kind);
             if (pill.IsChecked != true) { pill.IsChecked = true; return; }
         }
         Load();

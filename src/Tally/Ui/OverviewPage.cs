@@ -14,7 +14,7 @@ public sealed class OverviewPage : PageBase
     /// Period kinds for the Today, This week and This month tiles, in the same order as the heads
     /// array in Load.
     /// </summary>
-    static readonly int[] Heads = [0, 2, 3];
+    static readonly int[] Heads = [Period.Today, Period.Week, Period.Month];
 
     readonly Stat _now = new("Right now");
     readonly Stat _today = new("Today"), _week = new("This week"), _month = new("This month");
@@ -37,8 +37,8 @@ public sealed class OverviewPage : PageBase
 
     public OverviewPage()
     {
-        var periods = Kit.Pills([("Today, by hour", 0), ("This week, by day", 2),
-                                 ("This month, by day", 3), ("Last 30 days", 4)],
+        var periods = Kit.Pills([("Today, by hour", Period.Today), ("This week, by day", Period.Week),
+                                 ("This month, by day", Period.Month), ("Last 30 days", Period.Last30)],
                                 _kind, k => { _kind = k; Load(); });
 
         var all = Kit.T("All apps  ›", 12.5, Kit.Accent, true);
