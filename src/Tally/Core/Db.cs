@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using Tally.Core;
 
 namespace Tally.Core;
 

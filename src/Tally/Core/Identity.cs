@@ -130,8 +130,8 @@ public static class Processes
     {
         lock (ByPath)
         {
-            // The table is reread only when the pid is missing, and at most once every 5 units of
-            // Fmt.Now. A miss inside that window returns an empty list, so the process is named
+            // The table is reread only when the pid is missing, and at most once every 5 seconds. A
+            // miss inside that window returns an empty list, so the process is named
             // "Windows services" until a later refresh finds it.
             if (!_services.TryGetValue(pid, out var list) && Fmt.Now - _servicesAt >= 5)
             {

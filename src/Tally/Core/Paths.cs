@@ -17,7 +17,7 @@ public static class Paths
 	public static string LogFile => Path.Combine(DataDir, "tally.log");
 
 	/// <summary>
-	/// The service writes here and the room reads here, and those are different users. A private
+	/// The service writes here and the window reads here, and those are different users. A private
 	/// directory would be unusable to the one that is not the SYSTEM service, so users may read
 	/// and write the files, but not delete or replace them, nor weaken the ACL. The rule replaces
 	/// any wider one an earlier start gave them.

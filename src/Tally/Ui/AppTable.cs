@@ -131,9 +131,9 @@ public sealed class AppTable : StackPanel
             pct.Width = 42; pct.TextAlignment = TextAlignment.Right;
             var bar = new Meter(6) { VerticalAlignment = VerticalAlignment.Center };
             bar.Set(share);
-            var share_ = new DockPanel();
-            DockPanel.SetDock(pct, Dock.Right); share_.Children.Add(pct); share_.Children.Add(bar);
-            Put(row, share_, 5);
+            var shareCell = new DockPanel();
+            DockPanel.SetDock(pct, Dock.Right); shareCell.Children.Add(pct); shareCell.Children.Add(bar);
+            Put(row, shareCell, 5);
 
             var card = new Border
             {

@@ -73,7 +73,7 @@ public sealed class StackChart : FrameworkElement
 
         int n = _labels.Length;
         double top = 24, bottom = h - 20;
-        // Normalize against the largest sum of services, so that stacking does not cause scaling.
+        // Normalize against the largest sum of series, so that stacking does not cause scaling.
         double max = Enumerable.Range(0, n).Select(i => _series.Sum(s => Val(s.Values, i))).DefaultIfEmpty(0).Max();
         // The largest bar total gets 5% headroom before rounding to an axis maximum, so the
         // tallest bar never touches the top gridline.
@@ -87,7 +87,7 @@ public sealed class StackChart : FrameworkElement
 
         double Y(double v) => bottom - Math.Clamp(v / yMax, 0, 1) * ph;
 
-        // y axis gridline + laber
+        // y axis gridline + label
         var line = new Pen(Kit.Line, 1);
         for (int k = 0; k <= 4; k++)
         {

@@ -11,7 +11,7 @@ public sealed class LiveData
     public List<NetRow> Nets = new();
 
     /// <summary>Set only while recording: the pause button and Settings both leave
-    /// the session <e>running</e>, so this is the one field that says whether what
+    /// the session <i>running</i>, so this is the one field that says whether what
     /// the snapshot reports is being counted at all.</summary>
     public bool Recording;
 
