@@ -1,5 +1,5 @@
 /*
- * Declares the alert record nested in WatchEngine (the card record is in WatchEngine.5).
+ * Declares the alert record nested in WatchEngine (the card record is in WatchEngine.FocusAndSummary).
  */
 using System.Collections.Concurrent;
 using Windows.Media.Ocr;
