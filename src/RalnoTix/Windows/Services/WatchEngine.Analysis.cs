@@ -2,7 +2,7 @@
  * Holds the watch engine's analysis work for pinned windows. AnalyzeAsync waits out a cooldown,
  * copies a pin's state under _lock, builds a Chinese prompt from the screen frame, speech and
  * notes, and asks the vision model. It then sorts the reply into notes, a timeline entry or an
- * alert. ReadBotTextFromBgra scales a raw BGRA capture down and runs Windows OCR on it. The nested
+ * alert. ReadTextFromBgra scales a raw BGRA capture down and runs Windows OCR on it. The nested
  * ReadFrameAsync takes that OCR text and either skips sensitive screens or saves photos, fires
  * keyword signals and queues text changes for a later AI check. All shared state is changed only
  * under _lock, and revision or state checks drop results that a newer run has already replaced.
@@ -29,10 +29,10 @@ public sealed partial class WatchEngine : IDisposable
     /// </summary>
     private async Task AnalyzeAsync(PinSession pin, int revision)
     {
-        double age = 650, cooldown = 12000;
+        double minDelay = 650, cooldown = 12000;
         // Waits at least 650 ms, and longer if needed, so checks start at least 12 s apart: a pin
         // last checked 5 s ago waits 7000 ms, one checked 20 s ago waits 650 ms.
-        await Task.Delay(TimeSpan.FromMilliseconds(Math.Max(age, cooldown - (DateTime.UtcNow - pin.LastCheck).TotalMilliseconds))).ConfigureAwait(false);
+        await Task.Delay(TimeSpan.FromMilliseconds(Math.Max(minDelay, cooldown - (DateTime.UtcNow - pin.LastCheck).TotalMilliseconds))).ConfigureAwait(false);
         string? frame = null;
         string readable = "";
         string speech, focus, previous;
@@ -234,7 +234,7 @@ public sealed partial class WatchEngine : IDisposable
     /// Returns the OCR result together with the width used for recognition, so callers can map line
     /// positions back to the original capture.
     /// </summary>
-    private static async Task<(OcrResult, int)> ReadBotTextFromBgra(byte[] bgra, int width, int height)
+    private static async Task<(OcrResult, int)> ReadTextFromBgra(byte[] bgra, int width, int height)
     {
         // Throws when no shared OCR engine is available; this surfaces as an error in the caller's
         // catch.
@@ -256,7 +256,7 @@ public sealed partial class WatchEngine : IDisposable
         return (await ocrEngine.RecognizeAsync(bitmap), scaledWidth);
     }
 
-    private sealed partial class mr
+    private sealed partial class BotFrameRead
     {
         /// <summary>
         /// Reads one captured frame for a pin and applies the result to shared state; the finally
@@ -268,7 +268,7 @@ public sealed partial class WatchEngine : IDisposable
             {
                 try
                 {
-                    (OcrResult readResult, int recognizedWidth) = await ReadBotTextFromBgra(crop, w, h);
+                    (OcrResult readResult, int recognizedWidth) = await ReadTextFromBgra(crop, w, h);
                     string text = string.Join("\n", readResult.Lines.Select((OcrLine l) => l.Text));
                     // Session-row dots are found only when edge is nonzero; otherwise the empty
                     // map makes the sessionRows status report them as unreadable.
@@ -280,11 +280,11 @@ public sealed partial class WatchEngine : IDisposable
                     string? ocrImage = manual || profile.Pictures || !profile.Local
                         ? EncodeScaledBgraToJpegBase64(crop, w, h, 1440)
                         : null;
-                    lock (cpm._lock)
+                    lock (engine._lock)
                     {
                         // The result is used only if this state is still the pin's current signal
                         // state and the source check passes; otherwise it is silently discarded.
-                        if (b.Signals.GetValueOrDefault(pin.Id) == state && cpm.CheckSource(b, pin))
+                        if (b.Signals.GetValueOrDefault(pin.Id) == state && engine.CheckSource(b, pin))
                         {
                             // The case-insensitive keyword match marks a screen as sensitive
                             // whenever OCR text shows a password or one-time code prompt.
@@ -294,7 +294,7 @@ public sealed partial class WatchEngine : IDisposable
                                 // frame, queued AI context and text, and show a skipped status.
                                 if (profile.Audio)
                                 {
-                                    cpm.PauseBot(b, "敏感窗口 · 已暂停");
+                                    engine.PauseBot(b, "敏感窗口 · 已暂停");
                                 }
                                 else
                                 {
@@ -350,7 +350,7 @@ public sealed partial class WatchEngine : IDisposable
                                     File.WriteAllBytes(Path.Combine(b.File.Folder, fileName), Convert.FromBase64String(ocrImage));
                                     // The event keeps at most the first 380 characters of the OCR
                                     // text.
-                                    cpm.AddEvent(b, pin.Title, text.Substring(0, Math.Min(380, text.Length)), fileName, observedAt, pin.Id, null);
+                                    engine.AddEvent(b, pin.Title, text.Substring(0, Math.Min(380, text.Length)), fileName, observedAt, pin.Id, null);
                                     state.Saved = grid;
                                     // Manual saves do not count toward the hourly cap or the
                                     // 4-second gap.
@@ -366,12 +366,12 @@ public sealed partial class WatchEngine : IDisposable
                                 }
                                 // A recent hook, or any hit that NotifyBot handles, makes the AI
                                 // queueing below clear its context instead of adding to it.
-                                bool hooked = cpm.HasRecentHook(pin.Id);
+                                bool hooked = engine.HasRecentHook(pin.Id);
                                 if (!hooked)
                                 {
                                     foreach (string hit in hits)
                                     {
-                                        if (cpm.NotifyBot(b, pin, hit, observedAt, false, null, false))
+                                        if (engine.NotifyBot(b, pin, hit, observedAt, false, null, false))
                                         {
                                             hooked = true;
                                         }
@@ -425,30 +425,30 @@ public sealed partial class WatchEngine : IDisposable
                                 state.PreviousGrid = grid;
                                 // CheckPendingBot runs before Signature and Text are updated, so
                                 // it still sees the previous text.
-                                cpm.CheckPendingBot(b, pin, state);
+                                engine.CheckPendingBot(b, pin, state);
                                 state.Signature = hash;
                                 state.Text = text;
-                                cpm.UpdateBotNotes(b);
+                                engine.UpdateBotNotes(b);
                             }
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    lock (cpm._lock)
+                    lock (engine._lock)
                     {
                         // A read failure pauses the bot only if this state is still current, so a
                         // stale read cannot pause a newer session.
                         if (b.Signals.GetValueOrDefault(pin.Id) == state)
                         {
-                            cpm.PauseBot(b, "无法读取或保存画面 · " + ex.Message);
+                            engine.PauseBot(b, "无法读取或保存画面 · " + ex.Message);
                         }
                     }
                 }
             }
             finally
             {
-                lock (cpm._lock)
+                lock (engine._lock)
                 {
                     // Reading is cleared under the lock in every case, so the next capture for
                     // this pin can start.
@@ -459,10 +459,10 @@ public sealed partial class WatchEngine : IDisposable
                 // schedule rebuilt.
                 if (b.Paused)
                 {
-                    cpm.RefreshSchedule();
+                    engine.RefreshSchedule();
                 }
 
-                cpm.SessionsChanged?.Invoke();
+                engine.SessionsChanged?.Invoke();
             }
         }
     }

@@ -523,7 +523,7 @@ public sealed partial class WatchEngine : IDisposable
                             if (WinMediaBridge.CaptureWindow(pin.WindowHandle, ref buffer, out width, out height, ref hash) != 0 || width <= 0 || height <= 0)
                                 throw new InvalidOperationException("未读取到当前画面");
                     }
-                    var result = await ReadBotTextFromBgra(buffer, width, height).ConfigureAwait(false);
+                    var result = await ReadTextFromBgra(buffer, width, height).ConfigureAwait(false);
                     return (string.Join("\n", result.Item1.Lines.Select(l => l.Text)), hash);
                 }).ConfigureAwait(false);
                 lock (_lock)

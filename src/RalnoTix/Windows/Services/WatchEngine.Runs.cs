@@ -484,9 +484,9 @@ public sealed partial class WatchEngine
             state.Reading = true;
             var manual = state.Mark;
             state.Mark = false;
-            var read = new mr
+            var read = new BotFrameRead
             {
-                cpm = this, b = b, pin = pin, state = state, profile = b.Profile, area = area, crop = crop, grid = grid,
+                engine = this, b = b, pin = pin, state = state, profile = b.Profile, area = area, crop = crop, grid = grid,
                 w = w, h = h, edge = rows ? Math.Max(1, w * 2 / 5) : 0, dots = rows ? FindDots(crop, w, h) : [],
                 manual = manual, hash = hash, observedAt = DateTime.Now
             };
@@ -567,9 +567,9 @@ public sealed partial class WatchEngine
         internal bool Windowed => Screen;
     }
 
-    private sealed partial class mr
+    private sealed partial class BotFrameRead
     {
-        internal WatchEngine cpm = null!;
+        internal WatchEngine engine = null!;
         internal BotRun b = null!;
         internal PinSession pin = null!;
         internal BotSignals state = null!;
