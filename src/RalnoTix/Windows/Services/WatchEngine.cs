@@ -135,9 +135,7 @@ public sealed partial class WatchEngine : IDisposable
     {
         lock (_lock)
             return (_profiles, _bots.Select(b => {
-                var id = b.Id;
-                var project = $"{b.Profile.Name} · {b.File.App} · {b.Pins.Length} 窗";
-                return new BotCard(id, project,
+                return new BotCard(b.Id, $"{b.Profile.Name} · {b.File.App} · {b.Pins.Length} 窗",
                 $"{b.Status} · {(b.Profile.Local ? "仅本地" : $"AI {b.Calls} 次")} {b.Error}",
                 b.Paused, b.Finishing, b.Profile.Local, b.Profile.Screen, b.Focus, b.PreviousFocus is not null,
                 b.File.Excerpt, b.Pins[0].BundleId, b.Profile.TemplateId, b.Model.Name,
