@@ -86,10 +86,8 @@ public partial class MainWindow
                 button.Margin = new(0, 3, 0, 3);
                 button.Padding = new(2, 8, 2, 8);
                 button.Content = face;
-                var bot = button;
-                bot.ToolTip = $"{app} · {shortcut?.Recipe.Name ?? template.Name}\n{shortcut?.Recipe.DefaultFocus ?? template.Purpose}";
-                var cts = button;
-                AutomationProperties.SetName(cts, $"{app} · {title} · {status}");
+                button.ToolTip = $"{app} · {shortcut?.Recipe.Name ?? template.Name}\n{shortcut?.Recipe.DefaultFocus ?? template.Purpose}";
+                AutomationProperties.SetName(button, $"{app} · {title} · {status}");
                 // Highlights the button only while the bundle has at least one task.
                 FluidAttachedProps.SetIsActive(button, tasksForBundle.Length != 0);
                 button.Click += (_, _) => UseShortcut(button, bundle, template, false);
