@@ -144,7 +144,7 @@ public partial class MainWindow : Window
     // the goal box focused.
     ResetQuestion(); ClearDraft(); _selectedConversation = null; _preset = null; _target = null;
     BotArchive.Visibility = BotAttention.Visibility = Visibility.Collapsed;
-    MentionBot.Content = "@ Bot"; BotCollection.IsExpanded = !true;
+    MentionBot.Content = "@ Bot"; BotCollection.IsExpanded = false;
     SwitchSection("bots"); BotWorkspace.ScrollToTop(); BotGoal.Focus();
   }
 
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
     var key = $"{(int)groupMode}:{collapsed}:{railKey}:{_selectedConversation}:{string.Join(";", tasks.Select(t => $"{t.Id}:{t.App}:{t.Project}:{t.UnreadCount}"))}|{string.Join(";", records.Select(r => $"{r.Id}:{r.App}:{r.Project}:{r.Events.Count(e => e.Handled == false)}"))}";
 
     // This runs before the early return, so the visible task card always follows the selection.
-    foreach (var (id, view) in _taskCards) view.Item1.Visibility =
+    foreach (var (id, view) in _taskCards) view.Card.Visibility =
       id == _selectedConversation ? Visibility.Visible : Visibility.Collapsed;
 
     // An unchanged fingerprint leaves the existing rows in place.
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
       var button = new Button
       {
         Content = title, Height = 30, Margin = column == 0 ? new(0, 0, 5, 0) : new(5, 0, 0, 0),
-        ToolTip = (string?)null
+        ToolTip = null
       };
       Grid.SetColumn(button, column);
       // Highlights the mode that is currently active.
