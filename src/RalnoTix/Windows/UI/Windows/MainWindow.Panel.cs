@@ -96,7 +96,6 @@ public partial class MainWindow
             // from task.Undo.
             actions.Children.Add(BotButton("撤销修改", () => CommitBot(() => { if (_watchEngine.UndoBot(id)) RefreshBots(); })));
             BotTasks.Children.Add(border);
-            // The tuple's Undo slot holds the whole actions row, not just the undo button.
             _taskCards[id] = ui = (border, value, answer, pause, fresh, actions, input);
         }
         ui.Pause.Tag = task.Paused ? "botResume" : "botPause"; ui.Pause.Content = task.Paused ? "继续" : "暂停";
@@ -109,8 +108,8 @@ public partial class MainWindow
         // Windows "A" with empty Result and Partial and Thinking true renders "A\n\n正在分析…".
         RenderAnswer(ui.Answer, string.Join("\n\n", new[] { task.Windows, task.Result, task.Partial.Length > 0 ? task.Partial : (task.Thinking ? "正在分析…" : "") }.Where(v => v.Length > 0)));
         // Pausing hides both the input box and the entire actions row.
-        ui.Input.Visibility = ui.Undo.Visibility = task.Paused ? Visibility.Collapsed : Visibility.Visible;
-        ui.Undo.Children[^1].Visibility = task.Undo ? Visibility.Visible : Visibility.Collapsed;
+        ui.Input.Visibility = ui.Actions.Visibility = task.Paused ? Visibility.Collapsed : Visibility.Visible;
+        ui.Actions.Children[^1].Visibility = task.Undo ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Restores saved launch shortcuts and refreshes the shortcut rail when the window

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
     /// Keeps every control of one task card under a single key, so one lookup reaches the card, its
     /// labels, buttons, action panel and status input together.
     /// </summary>
-    private readonly Dictionary<string, (Border Card, TextBlock Value, TextBlock Answer, Button Pause, Button Fresh, WrapPanel Undo, TextBox Input)> _taskCards = new();
+    private readonly Dictionary<string, (Border Card, TextBlock Value, TextBlock Answer, Button Pause, Button Fresh, WrapPanel Actions, TextBox Input)> _taskCards = new();
     private readonly HostAppLibraryCatalog _shortcutCatalog = new();
     /// <summary>
     /// Built once at construction by joining BotArtifact.Root with the file name.
