@@ -118,11 +118,11 @@ public partial class MainWindow
                 // If the button's `Tag` holds a `TextBox`, the mention is put in front of that
                 // box's text and the caret moves to the end. Otherwise the profile becomes the
                 // preset for the editor's goal box.
-                if (button.Tag is TextBox screen)
+                if (button.Tag is TextBox input)
                 {
-                    screen.Text = "@" + profile.Name + " " + screen.Text;
-                    screen.Focus();
-                    screen.CaretIndex = screen.Text.Length;
+                    input.Text = "@" + profile.Name + " " + input.Text;
+                    input.Focus();
+                    input.CaretIndex = input.Text.Length;
                     return;
                 }
 
@@ -394,12 +394,12 @@ public partial class MainWindow
         {
             // A temporary session is built only to test eligibility. Ineligible windows get no
             // menu item.
-            var source2 = new PinSession
+            var candidate = new PinSession
             {
                 WindowHandle = info.WindowId, BundleId = info.BundleId, AppName = info.AppName,
                 Title = info.Title
             };
-            if (!WatchEngine.BotEligible(source2))
+            if (!WatchEngine.BotEligible(candidate))
             {
                 continue;
             }
