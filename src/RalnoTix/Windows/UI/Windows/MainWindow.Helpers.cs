@@ -51,7 +51,7 @@ public partial class MainWindow : Window
         return CurrentWindow(p.BundleId, p.WindowHandle) != draft;
     }
 
-    private void BotProgress(string message)
+    private void UpdateProgressMessage(string message)
     {
         // Messages that arrive outside an update are dropped.
         if (_isUpdating)
