@@ -972,7 +972,7 @@ public sealed class CapsuleWormEngine
     private WormAppTarget? ChooseHuntTarget(CapsulePerimeterTrack track, IReadOnlyList<WormAppTarget> targets)
     {
         var candidates = targets.Where(t => !_cooldowns.ContainsKey(t.Id) && _swallowed.All(s => s.Id != t.Id) && _popping.All(p => p.Id != t.Id)).ToList();
-        var pool = candidates.Count > 0 ? (IReadOnlyList<WormAppTarget>)candidates : targets;
+        var pool = candidates.Count > 0 ? candidates : targets;
         return pool.OrderBy(t =>
             {
                 double s = track.Project(new WormPoint(t.ScreenRect.MidX, t.ScreenRect.MidY)).S;

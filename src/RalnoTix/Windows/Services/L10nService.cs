@@ -118,8 +118,7 @@ public sealed class L10nService : INotifyPropertyChanged
     /// </summary>
     public void SetLanguageCode(string rawCode)
     {
-        var lang = ParseLanguageCode(rawCode);
-        ApplyLanguage(lang);
+        ApplyLanguage(ParseLanguageCode(rawCode));
     }
 
     public void ApplyLanguage(AppLanguage lang)

@@ -32,8 +32,7 @@ internal static class PiWorkerPool
         }
 
         // Creation happens outside the lock, so a slow process start does not block other callers.
-        var created = new PiDaemonWorker(directory, runtime, script);
-        return (created, false);
+        return (new PiDaemonWorker(directory, runtime, script), false);
     }
 
     internal static void Release(PiDaemonWorker worker, bool healthy)

@@ -130,10 +130,9 @@ public sealed class ServiceHostWorker : IDisposable
                 break;
         }
 
-        bool updateReq = _requiredUpdate;
         return JsonSerializer.Serialize(new  {
             ok = true,
-            requiresUpdate = updateReq,
+            requiresUpdate = _requiredUpdate,
             allowRalnoTixNetwork = _settings?.Current.AllowRalnoTixNetwork == true,
             allowTailscale = _settings?.Current.AllowTailscale == true,
             isRunning = _remoteHost?.IsRunning == true,

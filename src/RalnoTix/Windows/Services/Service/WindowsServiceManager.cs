@@ -250,8 +250,7 @@ public static class WindowsServiceManager
             await client.FlushAsync(ct).ConfigureAwait(false);
 
             using var reader = new StreamReader(client, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, -1, leaveOpen: true);
-            string? line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
-            return line;
+            return await reader.ReadLineAsync(ct).ConfigureAwait(false);
         }
         catch
         {
