@@ -66,7 +66,7 @@ internal static class ApplicationAudio
                 client.Initialize(AudioClientShareMode.Shared,
                     AudioClientStreamFlags.Loopback | AudioClientStreamFlags.EventCallback
                     | AudioClientStreamFlags.AutoConvertPcm | AudioClientStreamFlags.SrcDefaultQuality,
-                    BufferDuration, 0, new WaveFormat(16_000, 16, 1), Guid.Empty);
+                    BufferDuration, 0, new WaveFormat(SpeechSegmenter.Rate, 16, 1), Guid.Empty);
                 client.SetEventHandle(samples.SafeWaitHandle.DangerousGetHandle());
                 return client;
             }

@@ -33,7 +33,7 @@ internal sealed class LocalSpeechCapture
 
     void Start(WasapiCapture source, SpeechSegmenter segmenter)
     {
-        source.WaveFormat = new WaveFormat(16_000, 16, 1);
+        source.WaveFormat = new WaveFormat(SpeechSegmenter.Rate, 16, 1);
         source.DataAvailable += (_, e) =>
         {
             if (e.BytesRecorded == 0) return;

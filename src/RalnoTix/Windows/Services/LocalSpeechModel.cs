@@ -117,7 +117,7 @@ internal sealed record LocalSpeechModel(string Id, string Package, long Size, st
     public static string Decode(OfflineRecognizer recognizer, float[] samples)
     {
         using var stream = recognizer.CreateStream();
-        stream.AcceptWaveform(16_000, samples);
+        stream.AcceptWaveform(SpeechSegmenter.Rate, samples);
         recognizer.Decode(stream);
         var text = Regex.Replace(stream.Result.Text, @"<\|[^|]*\|>", "").Trim();
         var parts = text.Split("，,。.！!？?、 ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
