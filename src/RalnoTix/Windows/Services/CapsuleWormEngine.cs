@@ -245,7 +245,7 @@ public sealed class CapsuleWormEngine
         // a goal of 166, and a projection of 30 gives a goal of 64, normalized onto the track.
         double goalS = target is not null
             ? track.NormalizeDistance(track.Project(new WormPoint(target.ScreenRect.MidX, target.ScreenRect.MidY)).S + (track.Project(new WormPoint(target.ScreenRect.MidX, target.ScreenRect.MidY)).S > 48 ? -34 : 34))
-            : (_restAnchorPoint is { } a2 ? track.Project(a2).S : track.TopCenterDistance());
+            : (_restAnchorPoint is { } anchor ? track.Project(anchor).S : track.TopCenterDistance());
         double delta = track.ShortestSignedDelta(HeadS, goalS);
         Direction = delta >= 0 ? 1 : -1;
         _alertDashTargetS = goalS;
@@ -633,9 +633,9 @@ public sealed class CapsuleWormEngine
 
         // Handles phases that came to rest during this tick, such as FinishPatrolToRest or the end
         // of a dash, so the settle point appears in this frame and not the next one.
-        WormPoint? settled2 = null;
-        if (_needsSettledPublish) { _needsSettledPublish = false; settled2 = _restAnchorPoint; }
-        return BuildRenderFrame(track, targets, input, settledPoint: settled2);
+        WormPoint? settledPoint = null;
+        if (_needsSettledPublish) { _needsSettledPublish = false; settledPoint = _restAnchorPoint; }
+        return BuildRenderFrame(track, targets, input, settledPoint: settledPoint);
     }
 
     /// <summary>
@@ -1256,11 +1256,11 @@ public sealed class CapsuleWormEngine
         }
         // The padded box also takes in 40×40 around each flying icon and 28×28 around each
         // particle, so effects outside the body get repainted.
-        var pad24 = bodyBounds.Inflate(24, 24);
+        var paddedBounds = bodyBounds.Inflate(24, 24);
         foreach (var icon in poppingIcons)
-            pad24 = pad24.Union(new WormRect(icon.CurrentPoint.X - 20, icon.CurrentPoint.Y - 20, 40, 40));
+            paddedBounds = paddedBounds.Union(new WormRect(icon.CurrentPoint.X - 20, icon.CurrentPoint.Y - 20, 40, 40));
         foreach (var particle in particles)
-            pad24 = pad24.Union(new WormRect(particle.Position.X - 14, particle.Position.Y - 14, 28, 28));
+            paddedBounds = paddedBounds.Union(new WormRect(particle.Position.X - 14, particle.Position.Y - 14, 28, 28));
 
         // Mini-game snapshot & bounds
         WormMiniGameSnapshot? miniGame = null;
@@ -1274,16 +1274,16 @@ public sealed class CapsuleWormEngine
 
             // The score box (96×26) sits inside the track from the head, at 34 on X and 26 on Y,
             // and is clamped to stay 6 inside the work area.
-            var bot = new WormPoint(head.X + headSample.InwardNormal.Dx * 34, head.Y + headSample.InwardNormal.Dy * 26);
+            var boxCenter = new WormPoint(head.X + headSample.InwardNormal.Dx * 34, head.Y + headSample.InwardNormal.Dy * 26);
             var box = new WormRect(
-                Math.Clamp(bot.X - 48, track.WorkArea.Left + 6, track.WorkArea.Right - 96 - 6),
-                Math.Clamp(bot.Y - 13, track.WorkArea.Top + 6, track.WorkArea.Bottom - 26 - 6),
+                Math.Clamp(boxCenter.X - 48, track.WorkArea.Left + 6, track.WorkArea.Right - 96 - 6),
+                Math.Clamp(boxCenter.Y - 13, track.WorkArea.Top + 6, track.WorkArea.Bottom - 26 - 6),
                 96, 26);
-            pad24 = pad24.Union(box.Inflate(6, 6));
+            paddedBounds = paddedBounds.Union(box.Inflate(6, 6));
             miniGame = new WormMiniGameSnapshot(Score, Config.MiniGameHighScore, Combo, _gameGrowthCount, foodItems, _superFruitPinId, box);
         }
 
-        var clipped = pad24.Intersect(track.WorkArea);
+        var clipped = paddedBounds.Intersect(track.WorkArea);
         // Everything is clipped to the work area. If that clip is empty, the unclipped body bounds
         // are used.
         var renderBounds = clipped.IsEmpty ? bodyBounds : clipped;
