@@ -15,9 +15,9 @@ public sealed class ListenEngine : IDisposable
 {
     /// <summary>
     /// Pin id of the standalone session added in the constructor; ForgetClosedPin never removes it,
-    /// so the fallback lookups of _sessions[Desktop] always find it.
+    /// so the fallback lookups of _sessions[StandalonePinId] always find it.
     /// </summary>
-    public const string Desktop = "standalone";
+    public const string StandalonePinId = "standalone";
     private readonly SettingsStore _settings;
     private readonly DpapiSecretStore _secrets;
     private readonly CancellationTokenSource _lifetime = new();
@@ -27,7 +27,7 @@ public sealed class ListenEngine : IDisposable
     /// The session every capture, Publish and copilot call writes into; switching it redirects all
     /// of them.
     /// </summary>
-    private ListenSessionModel _session = new() { PinId = Desktop, IsStandalone = true, Title = "独立听窗" };
+    private ListenSessionModel _session = new() { PinId = StandalonePinId, IsStandalone = true, Title = "独立听窗" };
     private LocalSpeechCapture? _capture;
     /// <summary>
     /// Handle of the app audio source; a session that is not standalone cannot start while this is
@@ -46,7 +46,7 @@ public sealed class ListenEngine : IDisposable
     {
         _settings = settings;
         _secrets = secrets;
-        _sessions.Add(Desktop, _session);
+        _sessions.Add(StandalonePinId, _session);
     }
     /// <summary>
     /// True from the moment StartAsync reserves a capture until its cleanup, which covers model
@@ -72,14 +72,14 @@ public sealed class ListenEngine : IDisposable
     /// </summary>
     internal void ForgetClosedPin(string id)
     {
-        if (id == Desktop) return;
+        if (id == StandalonePinId) return;
         lock (_lock)
         {
             _sessions.Remove(id);
             if (_session.PinId != id) return;
             ShareWithRemote = _shareRequested = false;
             if (_capture is not null) { _stopping = true; _capture.Stop(); }
-            else { _session = _sessions[Desktop]; _window = null; }
+            else { _session = _sessions[StandalonePinId]; _window = null; }
         }
         StateChanged?.Invoke();
     }
@@ -238,7 +238,7 @@ public sealed class ListenEngine : IDisposable
         WorkspaceChanged?.Invoke(pinId, false, Status);
         // If the pin was forgotten during capture, the engine falls back to the standalone session
         // and cancels the summary.
-        lock (_lock) { _capture = null; _stopping = _shareRequested = false; if (!_sessions.ContainsKey(pinId)) { _session = _sessions[Desktop]; _window = null; summarize = false; } }
+        lock (_lock) { _capture = null; _stopping = _shareRequested = false; if (!_sessions.ContainsKey(pinId)) { _session = _sessions[StandalonePinId]; _window = null; summarize = false; } }
         if (summarize)
         {
             // expectedPinId makes the summary go nowhere if another session was selected in the
@@ -362,9 +362,9 @@ public sealed class ListenEngine : IDisposable
             // streaming, no new card is added.
             while (_session.Cards.Count >= 30)
             {
-                var oldRead = _session.Cards.FindIndex(c => !c.IsStreaming);
-                if (oldRead < 0) return;
-                _session.Cards.RemoveAt(oldRead);
+                var oldestFinished = _session.Cards.FindIndex(c => !c.IsStreaming);
+                if (oldestFinished < 0) return;
+                _session.Cards.RemoveAt(oldestFinished);
             }
             _session.Cards.Add(card);
         }
