@@ -208,7 +208,7 @@ public partial class FloatingPinWindow : Window
         // Tag becomes "attention" for labels that start with the reminder prefix or equal the
         // not-visible label, and null otherwise.
         Follow.Tag = state.Action.StartsWith("提醒") || state.Action == "看不到" ? "attention" : null;
-        Original.IsEnabled = state.Item3;
+        Original.IsEnabled = state.CanOpenOriginal;
         // Hidden, not Collapsed, so the dot keeps its space in the header; it shows while
         // watching, listening or running an unpaused bot.
         LiveDot.Visibility = session.IsWatching || session.IsListening || (state.BotId is not null && !state.Paused)

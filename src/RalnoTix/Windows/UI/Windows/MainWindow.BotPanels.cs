@@ -164,7 +164,7 @@ public partial class MainWindow
         // The key records, for each pending alert, whether its source control can be reopened. It
         // also records the last handled alert and the viewed ids. Any change that alters which
         // buttons should appear therefore forces a rebuild.
-        string alerts = string.Join(",", pending.Select(a => a.Item.Id + ":" + a.Item.PinId + ":" + (_activePins.FirstOrDefault(p => p.Id == a.Item.PinId) is { } alertPin && _watchEngine.BotControl(alertPin, a.Record.ToString()).Item3 && _watchEngine.BotControl(alertPin, a.Record.ToString()).Item1 == a.Record.ToString()))) + ":" + _lastHandled?.Item.Id + ":" + string.Join(",", viewed.Select(a => a.Item.Id));
+        string alerts = string.Join(",", pending.Select(a => a.Item.Id + ":" + a.Item.PinId + ":" + (_activePins.FirstOrDefault(p => p.Id == a.Item.PinId) is { } alertPin && _watchEngine.BotControl(alertPin, a.Record.ToString()).CanOpenOriginal && _watchEngine.BotControl(alertPin, a.Record.ToString()).BotId == a.Record.ToString()))) + ":" + _lastHandled?.Item.Id + ":" + string.Join(",", viewed.Select(a => a.Item.Id));
         if (_alertKey != alerts)
         {
             BotAttention.Children.Clear();
@@ -185,7 +185,7 @@ public partial class MainWindow
                 // "Open original window" is offered only when BotControl reports the control as
                 // available and its first item equals the alert's record string. Otherwise the
                 // alert can only be moved to history.
-                if (alertPin is not null && _watchEngine.BotControl(alertPin, alert.Record.ToString()) is { Item3: true, Item1: var targetControl } && targetControl == alert.Record.ToString())
+                if (alertPin is not null && _watchEngine.BotControl(alertPin, alert.Record.ToString()) is { CanOpenOriginal: true, BotId: var botId } && botId == alert.Record.ToString())
                 {
                     alertActions.Children.Add(BotButton("打开原窗", () =>
                     {
@@ -204,7 +204,7 @@ public partial class MainWindow
         // update or add theirs.
         foreach (var id in _taskCards.Keys.Except(tasks.Select(t => t.Id)).ToList())
         {
-            BotTasks.Children.Remove(_taskCards[id].Item1);
+            BotTasks.Children.Remove(_taskCards[id].Card);
             _taskCards.Remove(id);
         }
         foreach (var task in tasks) UpdateBotCard(task);
