@@ -8,7 +8,6 @@
  * that cached pair, so they do nothing until a result has been parsed.
  */
 using System;
-using System.Collections;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -170,7 +169,7 @@ public partial class LinkDiagnosticsCard : UserControl
                     ? $"{eval.LocalEnvBadge}  |  {eval.RemoteEnvBadge}"
                     : $"{eval.LocalEnvBadge}  |  {eval.RemoteEnvBadge}  |  {eval.ActiveProxyBadge}";
 
-                ChecksList!.ItemsSource = (IEnumerable)eval.Items;
+                ChecksList!.ItemsSource = eval.Items;
                 
                 // The address suffix is dropped for "wan_relay" links or an empty address;
                 // otherwise it becomes " · " plus the address.

@@ -155,8 +155,7 @@ public partial class MainWindow
             BotSaved.Children.Clear();
             foreach (var profile in profiles)
             {
-                void edit() => EditBot(profile);
-                BotSaved.Children.Add(BotButton(profile.Name + " · 编辑", edit));
+                BotSaved.Children.Add(BotButton(profile.Name + " · 编辑", () => EditBot(profile)));
             }
         }
         var pending = _watchEngine.BotAlerts(false);
