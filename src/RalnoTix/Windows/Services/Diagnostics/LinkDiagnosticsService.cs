@@ -171,13 +171,13 @@ namespace RalnoTix.Windows.Services.Diagnostics
             // Low bandwidth counts only when the probe is supported and a positive downlink was
             // measured. A reading of 0 is treated as no measurement rather than as slow.
             bool lowBw = report.ProbeSupported && report.DownlinkMbps > 0.0 && report.DownlinkMbps < 2.4;
-            DiagCheckItem laggItem;
+            DiagCheckItem lagItem;
             // Latency conditions are checked in priority order and only one surfaces: jitter
             // (Critical) before high RTT (Warning) before low bandwidth (Warning). E.g. an average
             // of 150 ms with 1.5 Mbps shows only the RTT item.
             if (highJitter)
             {
-                laggItem = new DiagCheckItem(
+                lagItem = new DiagCheckItem(
                     CategoryKey: "latency",
                     CategoryTitle: l10n.Get("diag.cat_lag"),
                     Level: DiagHealthLevel.Critical,
@@ -187,7 +187,7 @@ namespace RalnoTix.Windows.Services.Diagnostics
             }
             else if (highRtt)
             {
-                laggItem = new DiagCheckItem(
+                lagItem = new DiagCheckItem(
                     CategoryKey: "latency",
                     CategoryTitle: l10n.Get("diag.cat_lag"),
                     Level: DiagHealthLevel.Warning,
@@ -197,7 +197,7 @@ namespace RalnoTix.Windows.Services.Diagnostics
             }
             else if (lowBw)
             {
-                laggItem = new DiagCheckItem(
+                lagItem = new DiagCheckItem(
                     CategoryKey: "latency",
                     CategoryTitle: l10n.Get("diag.cat_lag"),
                     Level: DiagHealthLevel.Warning,
@@ -210,7 +210,7 @@ namespace RalnoTix.Windows.Services.Diagnostics
                 // Without a positive downlink reading, the headline uses generic
                 // sufficient-bandwidth text instead of a figure.
                 string bwText = report.DownlinkMbps > 0.0 ? $"{report.DownlinkMbps:F1} Mbps" : l10n.Get("diag.bw_sufficient");
-                laggItem = new DiagCheckItem(
+                lagItem = new DiagCheckItem(
                     CategoryKey: "latency",
                     CategoryTitle: l10n.Get("diag.cat_lag"),
                     Level: DiagHealthLevel.Good,
@@ -296,7 +296,7 @@ namespace RalnoTix.Windows.Services.Diagnostics
                 );
             }
 
-            var items = new[] { pathItem, laggItem, clarityItem, deviceItem };
+            var items = new[] { pathItem, lagItem, clarityItem, deviceItem };
 
             // The overall level is the worst item level: the first Critical ends the scan, and
             // otherwise any Warning raises Good to Warning.
@@ -331,7 +331,7 @@ namespace RalnoTix.Windows.Services.Diagnostics
             else if (highJitter)
             {
                 heroTitle = l10n.Get("diag.hero_jitter_title");
-                heroBody = laggItem.PlainExplanation;
+                heroBody = lagItem.PlainExplanation;
             }
             else if (lowBw || isRelay)
             {
@@ -342,7 +342,7 @@ namespace RalnoTix.Windows.Services.Diagnostics
             else if (highRtt)
             {
                 heroTitle = l10n.Get("diag.hero_high_rtt_title");
-                heroBody = laggItem.PlainExplanation;
+                heroBody = lagItem.PlainExplanation;
             }
             else
             {
