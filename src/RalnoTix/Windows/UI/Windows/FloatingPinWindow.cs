@@ -118,19 +118,19 @@ public partial class FloatingPinWindow : Window
             // When this window is designated as the current follow target, the
             // single Follow button carries the selection/start action. More keeps
             // requirement editing and window management for an already chosen target.
-            void item(string title, Action action)
+            void AddItem(string title, Action action)
             {
                 var menuItem = new MenuItem { Header = title };
                 menuItem.Click += (_, _) => action();
                 menu.Items.Add(menuItem);
             }
-            item("查看或修改要求", () => FollowRequested?.Invoke());
-            if (state.CanMark) item("标记画面", () => _engine.MarkBotFrame(_session));
+            AddItem("查看或修改要求", () => FollowRequested?.Invoke());
+            if (state.CanMark) AddItem("标记画面", () => _engine.MarkBotFrame(_session));
             // The label and the action are both fixed from Paused when the menu is built, so they
             // do not update while it stays open.
-            item($"{(state.Paused ? "继续" : "暂停")} · {state.WindowCount} 窗", () =>
+            AddItem($"{(state.Paused ? "继续" : "暂停")} · {state.WindowCount} 窗", () =>
                 _engine.BotAction(id, state.Paused ? "botResume" : "botPause"));
-            item($"结束关注 · {state.WindowCount} 窗", () => _engine.BotAction(id, "botFinish"));
+            AddItem($"结束关注 · {state.WindowCount} 窗", () => _engine.BotAction(id, "botFinish"));
         }
         else { var pick = new MenuItem { Header = "选择 Bot 与关注范围…" }; pick.Click += (_, _) => FollowRequested?.Invoke(); menu.Items.Add(pick); }
         // Only windows with the same BundleId, ignoring case, are listed; with one or none, no

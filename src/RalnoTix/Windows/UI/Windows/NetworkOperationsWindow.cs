@@ -26,16 +26,16 @@ internal sealed class NetworkOperationsWindow : Window
             panel.Children.Add(box);
         }
         var buttons = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        buttons.Children.Add(Action("保存", Save));
-        buttons.Children.Add(Action("恢复默认", () => Fill(RalnoTixTransportBridge.GetDefaultNetworkOperations())));
-        buttons.Children.Add(Action("复制诊断日志", async () => { Clipboard.SetText(await buildLog()); _status.Text = "诊断日志已复制。"; }));
+        buttons.Children.Add(ActionButton("保存", Save));
+        buttons.Children.Add(ActionButton("恢复默认", () => Fill(RalnoTixTransportBridge.GetDefaultNetworkOperations())));
+        buttons.Children.Add(ActionButton("复制诊断日志", async () => { Clipboard.SetText(await buildLog()); _status.Text = "诊断日志已复制。"; }));
         panel.Children.Add(buttons);
         panel.Children.Add(_status);
         Content = panel;
         Fill(RalnoTixTransportBridge.LoadNetworkOperations());
     }
 
-    private static Button Action(string title, Action click)
+    private static Button ActionButton(string title, Action click)
     {
         var button = new Button { Content = title, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10, 3, 10, 3) };
         button.Click += (_, _) => click();
