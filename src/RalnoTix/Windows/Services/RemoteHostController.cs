@@ -22,7 +22,7 @@ namespace RalnoTix.Windows.Services;
 
 public sealed class RemoteHostController : IDisposable
 {
-    private const ushort PreferredPort = 39481;
+    internal const ushort PreferredPort = 39481;
     private const int LogLimit = 200;
     private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
 

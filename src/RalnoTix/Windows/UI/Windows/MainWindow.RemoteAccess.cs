@@ -404,7 +404,7 @@ public partial class MainWindow
             ? tr.Format("settings.remote.service_started", port)
             : _remoteHost.StatusText;
         TailscaleAddressText.Text = tailscaleAddress.Length > 0
-            ? $"{reachableHost}:{(port > 0 ? port : 39481)}"
+            ? $"{reachableHost}:{(port > 0 ? port : RemoteHostController.PreferredPort)}"
             : tr["connection.tailscale_missing"];
         RalnoTixNetworkCheck.IsEnabled = !_connectionModesSaving;
         // The Tailscale checkbox can always be turned off, but it can be turned on only once an
@@ -648,7 +648,7 @@ public partial class MainWindow
         RalnoTix.Windows.UI.Styles.FluidAttachedProps.SetIsActive(QrModeWebBtn, _qrModeWeb);
         QrHintLabel.Text = _qrModeWeb
             ? L10nService.Instance["settings.remote.web_qr_hint"]
-            : L10nService.Instance.Format("settings.remote.qr_hint", (_servicePairing?.Port ?? _remoteHost.BoundPort) is > 0 and var port ? port : 39481);
+            : L10nService.Instance.Format("settings.remote.qr_hint", (_servicePairing?.Port ?? _remoteHost.BoundPort) is > 0 and var port ? port : RemoteHostController.PreferredPort);
     }
 
     private void OnQrModeAppClicked(object sender, RoutedEventArgs e)
