@@ -262,8 +262,8 @@ public sealed partial class WatchEngine : IDisposable
             var missing = bot.Missing.Contains(pin.Id);
             var mark = !bot.Paused && !missing && bot.Profile.Screen && bot.Profile.Pictures;
             // The label follows a fixed priority: a missing pin comes first, then pending alerts
-            // (3 unhandled on this pin gives "提醒 3"), then frame marking, then "查看". CanOpenOriginal is true
-            // only for a visible pin whose source matches.
+            // (3 unhandled on this pin gives "提醒 3"), then frame marking, then "查看".
+            // CanOpenOriginal is true only for a visible pin whose source matches.
             return (bot.Id, missing ? "看不到" : count > 0 ? $"提醒 {count}" : mark ? "标记画面" : "查看", !missing && SourceMatches(bot, pin), bot.Paused, bot.Pins.Length, mark);
         }
     }
